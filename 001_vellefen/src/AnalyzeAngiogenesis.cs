@@ -643,6 +643,7 @@ public class AnalyzeAngiogenesis : ImageAnalyzerGeneric
 
         // Convert the modified Bitmap back to a Mat for further processing
         markUpOut = BitmapConverter.ToMat(inputEditableBitmap.Bitmap);
+        Cv2.CvtColor(markUpOut, markUpOut, ColorConversionCodes.BGRA2GRAY);
         // After the round trip the fill color 128 comes back as about 0.502, unvisited tissue as
         // 1.0 and unfilled black regions as 0.
         markUpOut.ConvertTo(markUpOut, MatType.CV_32FC1, 1 / 255.0);

@@ -1,5 +1,4 @@
 using OpenCvSharp;
-using OpenCvSharp.Blob;
 using System;
 
 namespace vellefen;

@@ -6,6 +6,7 @@ namespace vellefen
     public enum TrackState
     {
         Holding,
+        Starting = Holding,
         Active,
         Ended
     }

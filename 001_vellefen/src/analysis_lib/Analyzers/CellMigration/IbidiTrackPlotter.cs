@@ -1,6 +1,6 @@
 using OpenCvSharp;
 using vellefen;
-using vellefen.AnalyzeCellMigration;
+using static vellefen.AnalyzeCellMigration;
 
 namespace analysis_lib.Analyzers.CellMigration;
 

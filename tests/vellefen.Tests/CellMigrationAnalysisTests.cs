@@ -1,0 +1,44 @@
+using OpenCvSharp;
+using Xunit;
+
+namespace vellefen.Tests;
+
+public class CellMigrationAnalysisTests
+{
+    /// <summary>Runs the cell migration analyser on ten frames of four cells that move 4 px down per frame.</summary>
+    public static AnalyzeCellMigration.AnalyzeCellMigrationSetting RunOnMovingCells(AssayType assay)
+    {
+        var input = TestImages.NewFolder("cells-in");
+        TestImages.WriteCellFrames(input, frames: 10, cells: 4, (c, f) => new Point(50 + c * 50, 60 + f * 4));
+        var output = TestImages.NewFolder("cells-out");
+        var settings = new AnalyzeCellMigration.AnalyzeCellMigrationSetting
+        {
+            WellID = 1,
+            WellName = "B2",
+            AnalysisType = assay,
+            ModelPath = TestImages.CellModel,
+            InputImageFolder = input,
+            OutputImageAnalysisFolder = output,
+            OutputXmlPath = Path.Combine(output, "B2.xml"),
+        };
+        new AnalyzeCellMigration(settings, true).AnalyzeFolder();
+        return settings;
+    }
+
+    [Fact]
+    public void AnalyzeFolder_TracksMovingCellsAndWritesChemotaxisMetricsAndPlots()
+    {
+        var output = RunOnMovingCells(AssayType.Chemotaxis).OutputImageAnalysisFolder;
+
+        // 4 cells x 10 frames, every cell 9 steps of 4 px straight towards the reservoir.
+        Assert.Equal(41, File.ReadAllLines(Path.Combine(output, "ibidi_tracks.txt")).Length);
+        var summary = File.ReadAllText(Path.Combine(output, "chemotaxis_summary.txt"));
+        Assert.Contains("FMI Parallel (yFMI):        1.000", summary);
+        Assert.Contains("Center of Mass Y:           36.00 µm", summary);
+        Assert.Contains("Mean Accumulated Distance: 36.00 µm", File.ReadAllText(Path.Combine(output, "migration_summary.txt")));
+        Assert.True(File.Exists(Path.Combine(output, "chemotaxis_metrics.csv")));
+        Assert.True(File.Exists(Path.Combine(output, "migration_metrics.csv")));
+        Assert.True(new FileInfo(Path.Combine(output, "annotated_tracks.mp4")).Length > 0);
+        Assert.Equal(10, Directory.GetFiles(Path.Combine(output, "ibidi_plots"), "*.png").Length);
+    }
+}
