@@ -20,6 +20,10 @@ namespace vellefen
         CellProliferation = 12,
         PrirovoLab = 13,
         CR_N1 = 14,
-        MD_MDA_231 = 15
+        MD_MDA_231 = 15,
+        ImageAnalyzer_Angio_Ring = 16,
+        Prirovo3DCollagenMatrixCellMigration = 17,
+        ThreeDMigration = 18,
+        RELIANCE_2023_MP4_CHEMOTAXIS_NEW = 19
     }
 }

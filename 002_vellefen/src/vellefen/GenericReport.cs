@@ -603,9 +603,9 @@ namespace vellefen
 
             for (int i = 0; i < numXPoints; i++)
             {
-                // Histogram rows use the point's Name as the X label; other charts use the X
+                // Column (histogram) rows use the point's Name as the X label; other charts use the X
                 // value.
-                string brightfieldDataLine = EncloseStringForCSV(string.Format("{0}", plot.Type == ChartType.histogram ? section0.DataPoints[i].Name : section0.DataPoints[i].X.ToString()), true);
+                string brightfieldDataLine = EncloseStringForCSV(string.Format("{0}", plot.Type == ChartInfo.ChartType.Column ? section0.DataPoints[i].Name : section0.DataPoints[i].X.ToString()), true);
                 foreach (ChartData.ChartDataSeries section in plot.Data.Series)
                 {
                     if (i >= section.DataPoints.Length)

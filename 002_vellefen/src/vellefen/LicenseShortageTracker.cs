@@ -35,7 +35,7 @@ internal sealed class LicenseShortageTracker
         }
     }
 
-    public void RegisterShortage(AnalyzerInputManifest manifest, string? friendlyMessage, int? remainingAllowance)
+    public void RegisterShortage(AnalyzerInputManifest manifest, string? friendlyMessage, int? remainingAllowance = null)
     {
         if (manifest == null)
         {

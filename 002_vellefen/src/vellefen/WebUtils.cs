@@ -5,11 +5,9 @@ using System.ComponentModel.Design;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security.Policy;
-using System.Security.RightsManagement;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
-using System.Windows.Documents;
 
 namespace vellefen
 {

@@ -90,7 +90,7 @@ namespace WpfApp1.Services
             Directory.CreateDirectory(wellAnalysisOutFolder);
 
             // Create analyzer settings based on assay type
-            if (context.AssayType == vellefen.AssayType.ImageAnalyzer_Angiogenesis)
+            if (context.AssayType == vellefen.AssayType.AngiogenesisTubeFormation)
             {
                 var xmlPath = Path.Combine(wellAnalysisOutFolder, "angiogenesis.xml");
                 var modelPath = Path.Combine(modelBaseDirectory, "models", "painting-model-tube.onnx");
@@ -121,8 +121,8 @@ namespace WpfApp1.Services
                 
                 return settings;
             }
-            else if (context.AssayType == vellefen.AssayType.ImageAnalyzer_CellMigration
-                || context.AssayType == vellefen.AssayType.ImageAnalyzer_Chemotaxis)
+            else if (context.AssayType == vellefen.AssayType.CellMigration
+                || context.AssayType == vellefen.AssayType.Chemotaxis)
             {
                 var xmlPath = Path.Combine(wellAnalysisOutFolder, "cell_migration.xml");
                 var modelPath = Path.Combine(modelBaseDirectory, "models", "cells-prirovo-lab.onnx");
@@ -139,7 +139,7 @@ namespace WpfApp1.Services
                 }
                 
                 // Chemotaxis is the only mode that generates trajectory plots and their video.
-                bool isIbidiMode = context.AssayType == vellefen.AssayType.ImageAnalyzer_Chemotaxis;
+                bool isIbidiMode = context.AssayType == vellefen.AssayType.Chemotaxis;
                 
                 var settings = new vellefen.AnalyzeCellMigration.AnalyzeCellMigrationSetting
                 {
@@ -183,9 +183,9 @@ namespace WpfApp1.Services
         {
             return assayType switch
             {
-                vellefen.AssayType.ImageAnalyzer_Angiogenesis => "Angiogenesis Tube Formation Experiment",
-                vellefen.AssayType.ImageAnalyzer_CellMigration => "Cell Migration & Chemotaxis Experiment",
-                vellefen.AssayType.ImageAnalyzer_Chemotaxis => "Cell Migration & Chemotaxis Experiment",
+                vellefen.AssayType.AngiogenesisTubeFormation => "Angiogenesis Tube Formation Experiment",
+                vellefen.AssayType.CellMigration => "Cell Migration & Chemotaxis Experiment",
+                vellefen.AssayType.Chemotaxis => "Cell Migration & Chemotaxis Experiment",
                 _ => "FastTrack AI Experiment"
             };
         }
