@@ -108,6 +108,8 @@ public class CellMigrationInference : IDisposable
         probabilityMap = null;
 
         // Preprocess raw image (convert to RGB, normalize)
+        // The shared instance serves wells analysed at once, and the patch layout follows each image's size.
+        lock (_patchProcessor)
         using (var preprocessed = PreprocessImage(rawImage))
         {
             // Extract patches

@@ -1,5 +1,9 @@
 using OpenCvSharp;
 
+// The cell-migration analysers share one inference session per process, which a run disposes at its
+// end (as the program does after all wells): the tests take turns.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace vellefen.Tests;
 
 /// <summary>Makes the tests' input at run time: temporary folders, tube networks and moving cells.</summary>

@@ -347,19 +347,19 @@ namespace vellefen
                 
                 string ibidiTracksFile = Path.Combine(well.OutputImageAnalysisFolder, "ibidi_tracks.txt");
                 if (File.Exists(ibidiTracksFile))
-                    sb.AppendLine($"<li><a href='../images/{well.Name}/ibidi_tracks.txt'>ibidi Track List</a></li>");
+                    sb.AppendLine($"<li><a href='images/{well.Name}/ibidi_tracks.txt'>ibidi Track List</a></li>");
 
                 string chemotaxisCsv = Path.Combine(well.OutputImageAnalysisFolder, "chemotaxis_metrics.csv");
                 if (File.Exists(chemotaxisCsv))
-                    sb.AppendLine($"<li><a href='../images/{well.Name}/chemotaxis_metrics.csv'>Chemotaxis Metrics (CSV)</a></li>");
+                    sb.AppendLine($"<li><a href='images/{well.Name}/chemotaxis_metrics.csv'>Chemotaxis Metrics (CSV)</a></li>");
 
                 string migrationCsv = Path.Combine(well.OutputImageAnalysisFolder, "migration_metrics.csv");
                 if (File.Exists(migrationCsv))
-                    sb.AppendLine($"<li><a href='../images/{well.Name}/migration_metrics.csv'>Migration Metrics (CSV)</a></li>");
+                    sb.AppendLine($"<li><a href='images/{well.Name}/migration_metrics.csv'>Migration Metrics (CSV)</a></li>");
 
                 string rawCsv = Path.Combine(well.OutputImageAnalysisFolder, "raw_detections.csv");
                 if (File.Exists(rawCsv))
-                    sb.AppendLine($"<li><a href='../images/{well.Name}/raw_detections.csv'>Raw Detections</a></li>");
+                    sb.AppendLine($"<li><a href='images/{well.Name}/raw_detections.csv'>Raw Detections</a></li>");
 
                 sb.AppendLine("</ul>");
                 sb.AppendLine("</div>");
