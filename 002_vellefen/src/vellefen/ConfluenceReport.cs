@@ -266,7 +266,7 @@ namespace vellefen
             foreach (WoundHealingTrackRecording recording in WellAnalysisData)
             {
                 var xml = recording.Data as XMLWoundHealingTrackingFile;
-                if (xml == null) continue;
+                if (xml == null) { wellIndex++; continue; }
                 analysisData.Add(xml);
                 xml.WellName = recording.WellName;
 
@@ -575,8 +575,8 @@ namespace vellefen
             int maxFrames = 0;
             foreach (WoundHealingTrackRecording recording in recordings)
             {
-                maxTimeInterval = Math.Max(maxTimeInterval, GetBaseIntervalCSV(recording.Frames.Count() * ExperimentSet.SecondsPerFrame));
-                maxFrames = Math.Max(maxFrames, recording.Frames.Count());
+                maxTimeInterval = Math.Max(maxTimeInterval, GetBaseIntervalCSV((recording.Frames?.Count() ?? 0) * ExperimentSet.SecondsPerFrame));
+                maxFrames = Math.Max(maxFrames, (recording.Frames?.Count() ?? 0));
             }
             string timeIntervalLabel = GetBaseIntervalLabelCSV(maxTimeInterval);
 
@@ -595,7 +595,7 @@ namespace vellefen
                 foreach (WoundHealingTrackRecording recording in recordings)
                 {
                     var data = recording.Data as XMLWoundHealingTrackingFile;
-                    if (i < recording.Frames.Count())
+                    if (i < (recording.Frames?.Count() ?? 0))
                     {
                         double value = 0;
                         switch (metricType)

@@ -301,7 +301,7 @@ namespace vellefen
 
             WellAnalysisData = new System.Collections.Generic.List<TrackRecording>();
 
-            if (ExperimentSet.AssayType == AssayType.Chemotaxis_Prirovo_Lab)
+            if (ExperimentSet.AssayType == AssayType.PrirovoLab)
             {
                 isPrirovoLab = true;
             }
@@ -314,10 +314,10 @@ namespace vellefen
             {
                 string xmlfile = well.OutputXmlPath;
                 ChemotaxisTrackRecording tr;
-                if (ExperimentSet.AssayType == AssayType.CRN1_Assay) tr = new CRN1Recording();
+                if (ExperimentSet.AssayType == AssayType.CR_N1) tr = new CRN1Recording();
                 else tr = new ChemotaxisTrackRecording();
 
-                var well2 = Path.GetDirectoryName(xmlfile) ?? string.Empty;
+                var well2 = Path.GetFileName(Path.GetDirectoryName(xmlfile)) ?? string.Empty;
                 string wellname = well2;
                 string wellId = well2;
                 string id = "0";

@@ -241,7 +241,7 @@ namespace vellefen
             ExtractMetricsTool = new ExtractMetricsMovingCells(WellAnalysisData, ExperimentSet.MinTrackDurationSeconds, ExperimentSet.EvaluationIntervalSeconds, ExperimentSet.MicronsPerPixel, ExperimentSet.MovementThreshold, MinimumIntervalCountInAllRecordings, TreatmentGroupDesignators);
             if (isPrirovoLab)
             {
-                ExtractMetricsTool.IsPrirovoChemotaxis = true; 
+                ExtractMetricsTool.IsGunzerChemotaxis = true; 
             }
             ExtractMetricsTool.SetTreatmentGroupAnalysisData(TreatmentGroupAnalysisData);
             ExtractMetricsTool.getValidCellTracks();
@@ -1539,7 +1539,7 @@ namespace vellefen
                                     if (cell.Positions != null && j < cell.Positions.Count() - 1 && dataRec.SquareDisplacement != null)
                                     {
                                         // The track is looked up by its index t, not by cell.Id.
-                                        dataRec.SquareDisplacement.IntervalData(t, j, ref mean, ref std, ref sem);
+                                        dataRec.SquareDisplacement.IntervalData(t, j, out mean, out std, out sem);
                                     }
 
                                     meanStr += EncloseStringForCSV(mean >= 0 ? Convert.ToString(mean) : "");

@@ -336,7 +336,7 @@ namespace vellefen
             // 8. When tethered, that interval's dead-marked count is added.
             for (int interval = 0; interval < rec.IntervalCount; interval++)
             {
-                int startTimeSeconds = this.getTimeInSecondsFromInterval(rec, interval);
+                int startTimeSeconds = (int)this.getTimeInSecondsFromInterval(rec, interval);
                 int startFrame = this.getFrameIndexFromInterval(rec, interval);
                 int frameCount = this.getFrameIndexFromInterval(rec, interval + 1) - 1;
 
@@ -1256,7 +1256,7 @@ namespace vellefen
 
             makeKEChartWells();
 
-            if (TreatmentGroupAnalysisData != null)
+            if (TreatmentGroupAnalysisData != null && TreatmentGroupAnalysisData.Count > 0)
             {
                 if (ReportTreatmentGroupStaticChartFiles == null)
                     ReportTreatmentGroupStaticChartFiles = new List<string>();

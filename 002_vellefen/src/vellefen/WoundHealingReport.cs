@@ -85,7 +85,7 @@ namespace vellefen
 					// separator.
 					string wellName = fileName.Substring(fileName.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
 
-					WoundHealingTrackRecording angioRecording = new WoundHealingTrackRecording() { WellName = wellName };
+					WoundHealingTrackRecording angioRecording = new WoundHealingTrackRecording() { WellName = wellName, WellId = wellSetting.Id };
 					angioRecording.OpenXMLDoc(fileName);
 
 					SceneSettings scene = new SceneSettings();
@@ -611,6 +611,10 @@ namespace vellefen
 					};
 					WellMetricDynamicCharts[well.Id].Add(chart);
 
+					wellIndex++;
+				}
+				else
+				{
 					wellIndex++;
 				}
 			}
@@ -1300,6 +1304,10 @@ namespace vellefen
 							builder.Append(CsvSeperator);
 						}
 					}
+					else
+					{
+						builder.Append(CsvSeperator);
+					}
 				}
 				builder.Append("\r\n");
 			}
@@ -1486,6 +1494,10 @@ namespace vellefen
 						{
 							builder.Append(CsvSeperator);
 						}
+					}
+					else
+					{
+						builder.Append(CsvSeperator);
 					}
 				}
 				builder.Append("\r\n");
