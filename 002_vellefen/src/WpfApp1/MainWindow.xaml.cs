@@ -105,6 +105,8 @@ namespace WpfApp1
         private TutorialManager _tutorialManager;
         private bool _hasShownInitialTutorial;
         
+        public MainWindow() : this(null, null) { }
+
         public MainWindow(
             IPositionDiscoveryService? positionDiscoveryService = null,
             IAnalysisPlanBuilder? analysisPlanBuilder = null)
@@ -119,6 +121,9 @@ namespace WpfApp1
             // The gate consumes image units with amount 0. It refreshes the license silently, and
             // its messages go to the status log.
             _licenseGate = new AnalyzerLicenseGate(
+                _licenseShortageTracker,
+                ResolveLicenseFeatureKey,
+                _licenseUsagePriority,
                 (feature, amount) => AppLicensing.ConsumeAsync(feature, 0, amount),
                 () => CheckLicenseAtStartupAsync(false, false),
                 message => AddStatusUpdate(message));
@@ -500,7 +505,7 @@ namespace WpfApp1
                 IAssayViewer? viewer = null;
 
                 // 根据assay type创建对应的viewer
-                if (assayType == AssayType.AngiogenesisA || assayType == AssayType.AngiogenesisB)
+                if (assayType == AssayType.AngiogenesisTubeFormation || assayType == AssayType.WoundHealing)
                 {
                     viewer = new AngiogenesisViewer();
                 }
@@ -973,7 +978,7 @@ namespace WpfApp1
             double micronsPerPixel = 1.0;
             if (ResolutionTextBox.Text != null && double.TryParse(ResolutionTextBox.Text, out double resolution))
             {
-                micronsPerPixel = resolution;
+                micronsPerPixel = PixelsPerMicronRadioButton.IsChecked == true ? 1.0 / resolution : resolution;
             }
 
             if (MainTabControl != null && AnalysisTabItem != null)
@@ -1502,9 +1507,9 @@ namespace WpfApp1
             }
             
 
-            // Only AngiogenesisA and the migration assays produce a report. Other assay types
-            // finish with no report and leave the path at "Report not ready".
-            if (nativeJobSpec.AssayType == AssayType.AngiogenesisA)
+            // Only AngiogenesisTubeFormation and the migration assays produce a report. Other assay
+            // types finish with no report and leave the path at "Report not ready".
+            if (nativeJobSpec.AssayType == AssayType.AngiogenesisTubeFormation)
             {
                 string reportOutFolder = Path.Combine(_timestampedOutputRoot!, "report_out");
                 nativeJobSpec.ReportFolder = reportOutFolder;
@@ -1622,8 +1627,8 @@ namespace WpfApp1
         {
             return assayType switch
             {
-                AssayType.AngiogenesisA => "Angiogenesis_Tube_Formation_Version_1_0",
-                AssayType.AngiogenesisB => "Wound_Healing_Version_1_0",
+                AssayType.AngiogenesisTubeFormation => "Angiogenesis_Tube_Formation_Version_1_0",
+                AssayType.WoundHealing => "Wound_Healing_Version_1_0",
                 AssayType.CellMigration => "Cell_Migration_Chemotaxis_Version_1_0",
                 AssayType.Chemotaxis => "Cell_Migration_Chemotaxis_Version_1_0",
                 _ => null
@@ -2586,7 +2591,7 @@ namespace WpfApp1
                 }
 
                 // Check if selected assay is licensed (Angiogenesis A or B)
-                bool iseLicensedAssay = assayType == vellefen.AssayType.AngiogenesisA || assayType == vellefen.AssayType.AngiogenesisB;
+                bool iseLicensedAssay = assayType == vellefen.AssayType.AngiogenesisTubeFormation || assayType == vellefen.AssayType.WoundHealing;
                 bool isCmcAssay = assayType == vellefen.AssayType.CellMigration;
 
                 // Trial runs of the Angiogenesis-tagged assays compare the total images with the

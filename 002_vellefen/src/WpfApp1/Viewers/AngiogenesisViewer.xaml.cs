@@ -20,7 +20,7 @@ namespace WpfApp1.Viewers
         /// </summary>
         public vellefen.AssayType[] SupportedAssayTypes => new[] 
         { 
-            vellefen.AssayType.ImageAnalyzer_Angiogenesis,
+            vellefen.AssayType.AngiogenesisTubeFormation,
             vellefen.AssayType.ImageAnalyzer_Angio_Ring
         };
 

@@ -34,8 +34,8 @@ namespace WpfApp1.Viewers
 
         public vellefen.AssayType[] SupportedAssayTypes => new[]
         {
-            vellefen.AssayType.ImageAnalyzer_CellMigration,
-            vellefen.AssayType.ImageAnalyzer_Chemotaxis
+            vellefen.AssayType.CellMigration,
+            vellefen.AssayType.Chemotaxis
         };
 
         public event EventHandler? ViewerDetached;
