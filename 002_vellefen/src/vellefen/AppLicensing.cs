@@ -87,30 +87,28 @@ public static class AppLicensing
         Converters = { new JsonStringEnumConverter() },
     };
     private static State? _state;
-    private static string? _statePath;
 
     private static string ApiBase =>
         Environment.GetEnvironmentVariable("VELLEFEN_API_BASE") is { Length: > 0 } b ? b : ApiConfig.ApiBase;
 
     /// <summary>The folder of LicenseUserProfile's license_profile.json.</summary>
-    private static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Ralmenex", "VelleFen");
+    private static string Folder => LicenseUserProfile.ProfileDirectory;
+    private static readonly string StatePath = Path.Combine(Folder, "license_state.json");
 
-    /// <summary>Call under Sync. Reloads when the folder has changed.</summary>
+    /// <summary>Call under Sync. Read from the state file on first use.</summary>
     private static State Current
     {
         get
         {
-            var path = Path.Combine(Folder, "license_state.json");
-            if (_state == null || _statePath != path)
+            if (_state == null)
             {
-                _statePath = path;
                 _state = new State();
                 try
                 {
-                    if (File.Exists(path))
-                        _state = JsonSerializer.Deserialize<State>(File.ReadAllText(path), Json) ?? new State();
+                    if (File.Exists(StatePath))
+                        _state = JsonSerializer.Deserialize<State>(File.ReadAllText(StatePath), Json) ?? new State();
                 }
-                catch (Exception ex) { LogToFile($"[AppLicensing] Could not read {path}: {ex.Message}"); }
+                catch (Exception ex) { LogToFile($"[AppLicensing] Could not read {StatePath}: {ex.Message}"); }
                 if (_state.Info?.Features != null)
                     _state.Info.Features = _state.Info.Features.ToDictionary(kv => kv.Key, kv => kv.Value is JsonElement e ? Plain(e) : kv.Value);
                 _state.Ledger ??= new();
@@ -127,9 +125,9 @@ public static class AppLicensing
             try
             {
                 Directory.CreateDirectory(Folder);
-                File.WriteAllText(_statePath!, JsonSerializer.Serialize(_state, Json));
+                File.WriteAllText(StatePath, JsonSerializer.Serialize(_state, Json));
             }
-            catch (Exception ex) { LogToFile($"[AppLicensing] Could not write {_statePath}: {ex.Message}"); }
+            catch (Exception ex) { LogToFile($"[AppLicensing] Could not write {StatePath}: {ex.Message}"); }
         }
     }
 
@@ -351,7 +349,7 @@ public static class AppLicensing
                 .AppendLine($"Server: {ApiBase}")
                 .AppendLine($"Device: {GetDeviceFingerprint()}")
                 .AppendLine($"App version: {GetAppVersion()}")
-                .AppendLine($"State file: {_statePath}")
+                .AppendLine($"State file: {StatePath}")
                 .AppendLine($"License key: {key ?? "(none)"}")
                 .AppendLine($"Status: {s.Info?.Status.ToString() ?? "(not checked)"} at {s.Info?.CheckedAtUtc:O}: {s.Info?.Message}")
                 .AppendLine($"Unlimited: {s.Info?.IsUnlimited}, expires: {s.Info?.ExpiresAtUtc:O}")

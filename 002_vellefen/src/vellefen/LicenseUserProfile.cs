@@ -11,7 +11,7 @@ public sealed class LicenseUserProfile
     /// <summary>
     /// The profile is kept per user under the roaming AppData folder.
     /// </summary>
-    private static readonly string ProfileDirectory = System.IO.Path.Combine(
+    internal static readonly string ProfileDirectory = System.IO.Path.Combine(
         System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
         "Ralmenex", "VelleFen");
     private static readonly string ProfileFilePath = System.IO.Path.Combine(ProfileDirectory, "license_profile.json");
