@@ -81,8 +81,16 @@ public class LicensingClientTests : StandInServerTest
     }
 
     [Fact]
-    public async Task RequestTrialAsync_IsRefusedWithTheServersMessage_AndGivesNoKey()
+    public async Task TheTrialJob_SmsVerificationAndTrialRequest_AreRefusedByTheServer_AndGiveNoKey()
     {
+        var log = Path.Combine(LicenseUserProfile.ProfileDirectory, "licensing.log");
+        var logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+        Assert.False(await Twillio.SendVerificationCodeAsync("+15550100"));
+        Assert.False(Twillio.VerifyCode("+15550100", "123456"));
+        var lines = File.ReadAllText(log)[logged..];
+        Assert.Contains("Error sending verification code: Verification refused", lines);
+        Assert.Contains("Error verifying code: Verification refused", lines);
+
         var result = await RequestTrialAsync("+15550100", GetDeviceFingerprint(), AssayTypes.CellMigration, "Test User", "test@example.org", "1");
 
         Assert.False(result.Success);

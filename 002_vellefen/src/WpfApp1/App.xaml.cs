@@ -227,7 +227,7 @@ namespace WpfApp1
                     client.Timeout = TimeSpan.FromSeconds(10);
                     // The session id is escaped so characters such as & or = cannot add extra
                     // query parameters.
-                    var url = $"https://licensing.example/api/index.php?action=get_license&session_id={Uri.EscapeDataString(sessionId)}";
+                    var url = $"{vellefen.AppLicensing.ServerBase("https://licensing.example/api/index.php")}?action=get_license&session_id={Uri.EscapeDataString(sessionId)}";
                     var response = await client.GetAsync(url);
                     var content = await response.Content.ReadAsStringAsync();
                     var result = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(content);

@@ -88,8 +88,11 @@ public static class AppLicensing
     };
     private static State? _state;
 
-    private static string ApiBase =>
-        Environment.GetEnvironmentVariable("VELLEFEN_API_BASE") is { Length: > 0 } b ? b : ApiConfig.ApiBase;
+    private static string ApiBase => ServerBase(ApiConfig.ApiBase);
+
+    /// <summary>The server in the environment variable VELLEFEN_API_BASE when that is set, else <paramref name="own"/>.</summary>
+    public static string ServerBase(string own) =>
+        Environment.GetEnvironmentVariable("VELLEFEN_API_BASE") is { Length: > 0 } b ? b : own;
 
     /// <summary>The folder of LicenseUserProfile's license_profile.json.</summary>
     private static string Folder => LicenseUserProfile.ProfileDirectory;

@@ -21,7 +21,7 @@ namespace vellefen
             // ends up as a false return rather than an exception.
             try
             {
-                string apiUrl = $"https://verify.example/api/index.php?action=send_verification_code";
+                string apiUrl = $"{AppLicensing.ServerBase("https://verify.example/api/index.php")}?action=send_verification_code";
                 AppLicensing.LogToFile($"[Twillio] Sending verification code to: {phoneNumber}");
                 AppLicensing.LogToFile($"[Twillio] Request URL: {apiUrl}");
 
@@ -78,7 +78,7 @@ namespace vellefen
             // Everything else returns false.
             try
             {
-                string apiUrl = $"https://verify.example/api/index.php?action=verify_code";
+                string apiUrl = $"{AppLicensing.ServerBase("https://verify.example/api/index.php")}?action=verify_code";
                 AppLicensing.LogToFile($"[Twillio] Verifying code for: {phoneNumber}");
                 AppLicensing.LogToFile($"[Twillio] Request URL: {apiUrl}");
 
