@@ -335,9 +335,10 @@ namespace vellefen
             public bool CellExistsBetweenGlobalFrameIndexes(double time1, double time2)
             {
                 // The frame one past the last stored frame, exclusive. Each test below treats the
-                // range time1 to time2 as half-open.
+                // range time1 to time2 as half-open, so the track's last frame lies in the range
+                // when lastCellFrame is above time1 and at most time2.
                 var lastCellFrame = this.StartFrame + this.TotalFrames;
-                if (lastCellFrame >= time1 && lastCellFrame < time2)
+                if (lastCellFrame > time1 && lastCellFrame <= time2)
                 {
                     return true;
                 }
@@ -345,7 +346,7 @@ namespace vellefen
                 {
                     return true;
                 }
-                if (this.StartFrame <= time1 && lastCellFrame > time2)
+                if (this.StartFrame <= time1 && lastCellFrame >= time2)
                 {
                     return true;
                 }

@@ -167,7 +167,8 @@ public class ChemotaxisReportTests
         new Track(1, 0, Still(60, 20, 4), "PATHOGEN"),
         new Track(2, 0, Still(100, 20, 6), "PATHOGEN", DeadFrom: 4),
         new Track(3, 0, Steps(30, 25, (1, 0), (1, 0), (1, 0), (1, 0), (1, 0), (1, 0), (1, 0)), "TCELL"),
-        new Track(4, 2, Still(65, 25, 6), "TCELL"));
+        new Track(4, 2, Still(65, 25, 6), "TCELL"),
+        new Track(5, 0, Still(200, 200, 4), "TCELL"));
 
     [Fact]
     public void TCellAttackReport_Create_ChartsLivingDeadAndEffectorCountsPerInterval_IntoTheCsvZip()
@@ -187,22 +188,22 @@ public class ChemotaxisReportTests
         AssertNumbers(new[] { 0.0, 1, 1, 0 }, Column(csv["Wells_Dead or Disappeared Target Cells.csv"], "wellA"));
         // 1 - living / peak living, in percent.
         AssertNumbers(new[] { 0, 0, 100 / 3.0, 200 / 3.0 }, Column(csv["Wells_Cytotoxicity - Percent of Targets Apoptotic.csv"], "wellA"));
-        // Effectors seen in each interval's frames; one that ends with the last frame is not counted in the last interval.
-        AssertNumbers(new[] { 1.0, 2, 2, 0 }, Column(csv["Wells_Visible Effector Cells over Time.csv"], "wellA"));
+        // Effectors seen in each interval's frames: one that ends with the last frame counts in the last interval, one that ends before an interval does not.
+        AssertNumbers(new[] { 2.0, 3, 2, 2 }, Column(csv["Wells_Visible Effector Cells over Time.csv"], "wellA"));
         Assert.Contains("Wells_Killing Efficiency.csv", csv.Keys);
     }
 
     [Fact]
-    public void CRN1Report_Create_MeasuresCytotoxicityAgainstTheControlWellsTargets_AndAddsCalciumCharts()
+    public void CRN1Report_Create_MeasuresCytotoxicityAgainstAControlWellsTargets_AndAddsCalciumCharts()
     {
         var folder = TestImages.NewFolder("crn1");
-        var control = WriteTracks(folder, "ctl", 8, Enumerable.Range(0, 4).Select(i => new Track(i, 0, Still(20 + 40 * i, 100, 8), "PATHOGEN")).ToArray());
-        var experiment = Experiment(AssayType.CR_N1, "", 900, 1800, KillingWell(folder, "wellA"), control);
+        var controls = new[] { "ctl", "ctl2" }.Select(well => WriteTracks(folder, well, 8, Enumerable.Range(0, 4).Select(i => new Track(i, 0, Still(20 + 40 * i, 100, 8), "PATHOGEN")).ToArray()));
+        var experiment = Experiment(AssayType.CR_N1, "", 900, 1800, controls.Prepend(KillingWell(folder, "wellA")).ToArray());
 
         var images = Run(new CRN1Report(experiment), experiment, folder);
 
         var csv = CsvZip(images);
-        // Cytotoxicity is 1 - living / the control wells' 4 targets, not the well's own peak.
+        // Cytotoxicity is 1 - living / the 4 targets of a control well (their mean over both), not the well's own peak.
         var cytotoxicity = csv["Wells_Cytotoxicity - Percent of Targets Apoptotic.csv"];
         AssertNumbers(new[] { 25.0, 25, 50, 75 }, Column(cytotoxicity, "wellA"));
         AssertNumbers(new[] { 0.0, 0, 0, 0 }, Column(cytotoxicity, "ctl"));

@@ -13,36 +13,38 @@ public class InputDiscoveryTests
     {
         var folder = Path.Combine(parent, name);
         Directory.CreateDirectory(folder);
+        // Written out of name order (img_3, img_0, img_5, ... for eight), so the folder's listing order is not the name order.
         for (var i = 0; i < count; i++)
-            TestImages.WriteTubeNetwork(Path.Combine(folder, $"img_{i}.png"));
+            TestImages.WriteTubeNetwork(Path.Combine(folder, $"img_{(i * 5 + 3) % count}.png"));
         return folder;
     }
 
     [Fact]
-    public void DiscoverFromFolder_SingleWellFolderOfImagesIsOneWellWithItsImages()
+    public void DiscoverFromFolder_SingleWellFolderOfImagesIsOneWellWithItsImagesInNameOrder()
     {
-        var folder = FolderOfImages(TestImages.NewFolder("discover"), "run1", 3);
+        var folder = FolderOfImages(TestImages.NewFolder("discover"), "run1", 8);
 
         var result = _service.DiscoverFromFolder(folder, isSingleWell: true, "FolderOfImages", isEndPointMode: false);
 
         var position = Assert.Single(result.Positions);
-        Assert.Equal(("Well_A", 3, "Image", 0), (position.PositionName, position.ImageCount, position.SourceType, position.WellID));
-        Assert.Equal(3, result.WellMap["Well_A"].Files.Count);
+        Assert.Equal(("Well_A", 8, "Image", 0), (position.PositionName, position.ImageCount, position.SourceType, position.WellID));
+        Assert.Equal(Enumerable.Range(0, 8).Select(i => Path.Combine(folder, $"img_{i}.png")), result.WellMap["Well_A"].Files);
         Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "VelleFen", "run1"), result.DefaultOutputRoot);
     }
 
     [Fact]
-    public void DiscoverFromFolder_MultiWellTakesEachSubfolderButReportAsAWell()
+    public void DiscoverFromFolder_MultiWellTakesEachSubfolderButReportAsAWell_ItsImagesInNameOrder()
     {
         var root = TestImages.NewFolder("discover");
-        FolderOfImages(root, "A1", 2);
+        var a1 = FolderOfImages(root, "A1", 8);
         FolderOfImages(root, "B1", 1);
         FolderOfImages(root, "report", 1);
 
         var result = _service.DiscoverFromFolder(root, isSingleWell: false, "FolderOfImages", isEndPointMode: false);
 
-        Assert.Equal(new[] { ("A1", 2), ("B1", 1) }, result.Positions.Select(p => (p.PositionName, p.ImageCount)).OrderBy(p => p.Item1));
+        Assert.Equal(new[] { ("A1", 8), ("B1", 1) }, result.Positions.Select(p => (p.PositionName, p.ImageCount)).OrderBy(p => p.Item1));
         Assert.Equal(new[] { 0, 1 }, result.Positions.Select(p => p.WellID).OrderBy(id => id));
+        Assert.Equal(Enumerable.Range(0, 8).Select(i => Path.Combine(a1, $"img_{i}.png")), result.WellMap["A1"].Files);
     }
 
     [Fact]

@@ -11,6 +11,7 @@ namespace vellefen
         double SumFluorescenceLevelInControls;
         double CountOfControls;
         double ControlTargetCellCount;
+        double ControlWellCount;
         double FluorescenceIsAttackThreshold = 1.3f;
 
         public CRN1Report(ExperimentSettings expSet) : base(expSet)
@@ -21,12 +22,22 @@ namespace vellefen
         protected override void findControlTargetCellCount(ChemotaxisTrackRecording rec)
         {
             // A well is a control when its name contains "NO AB" or "CTL", compared
-            // case-insensitively. Target counts from all control wells are summed, not averaged.
+            // case-insensitively. Target counts from all control wells are summed here and averaged
+            // per control well in FinalizeControlTargetCellCounts.
             if (rec.WellName.ToUpper().Contains("NO AB") || rec.WellName.ToUpper().Contains("CTL"))
             {
                 ControlTargetCellCount += rec.MaxPathogenCells;
+                ControlWellCount += 1.0;
             }
             
+        }
+
+        protected override void FinalizeControlTargetCellCounts()
+        {
+            if (ControlWellCount > 0)
+            {
+                ControlTargetCellCount /= ControlWellCount;
+            }
         }
 
         protected override double ComputeCytotoxicity(ChemotaxisTrackRecording rec, int interval)
@@ -37,8 +48,8 @@ namespace vellefen
             {
                 return 0;
             }
-            // The fraction of targets lost relative to the pooled control count. Example: 40
-            // living at this interval against 100 in controls gives 1 - 0.4 = 0.6.
+            // The fraction of targets lost relative to the mean control well's count. Example: 40
+            // living at this interval against 100 per control well gives 1 - 0.4 = 0.6.
             return 1.0 - rec.ApoptoticAnalysisDataFullDuration.PathogenCellsLivingPerInterval[interval] / ControlTargetCellCount;
         }
 

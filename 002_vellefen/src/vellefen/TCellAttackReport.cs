@@ -788,6 +788,7 @@ namespace vellefen
                     findControlTargetCellCount(rec);
                 }
             }
+            FinalizeControlTargetCellCounts();
 
                 for (int w = 0; w < WellAnalysisData.Count(); w++)
             {

@@ -165,7 +165,7 @@ namespace WpfApp1.Services
                         // Non-image files in the folder are ignored here, unlike the single-file
                         // cases below, which require the folder to hold exactly one file of any
                         // kind.
-                        var imageFiles = files.Where(IsImageFile).ToList();
+                        var imageFiles = files.Where(IsImageFile).OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
                         if (imageFiles.Any())
                         {
                             wellMap["Well_A"] = (imageFiles, -1);
@@ -231,6 +231,7 @@ namespace WpfApp1.Services
                         {
                             var imagesInFolder = Directory.GetFiles(subfolder)
                                 .Where(IsImageFile)
+                                .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
                                 .ToList();
                             if (imagesInFolder.Any())
                             {
