@@ -516,7 +516,9 @@ public class AnalyzeAngiogenesis : ImageAnalyzerGeneric
                 {
                     // imgh is replaced by the filled result on every call, so later iterations of
                     // both loops see the regions that were already filled and skip them.
+                    var previousImgh = imgh;
                     var blob = blobLoop(new Point(j, i), src, imgh, out imgh, out _);
+                    previousImgh.Dispose();
                     blobCollection.Add(blob);
                 }
             }
