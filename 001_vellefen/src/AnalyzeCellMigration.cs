@@ -204,6 +204,7 @@ namespace vellefen
         private void ProcessVideo(string videoPath)
         {
             var tracker = new CellTracker();
+            _ibidiPlotFrames.Clear();
 
             using (var capture = new VideoCapture(videoPath))
             {
@@ -390,7 +391,7 @@ namespace vellefen
                     // Compose ibidi video if enabled
                     if (_migrationSettings.ComposeIbidiVideoMP4 && _ibidiPlotFrames.Count > 0)
                     {
-                        ComposeIbidiVideo();
+                        ComposeIbidiVideo($"ibidi_trajectory_plot_{Path.GetFileNameWithoutExtension(videoPath)}.mp4");
                     }
                     
                     // Create annotated video
@@ -402,6 +403,7 @@ namespace vellefen
         private void ProcessImageSequence(List<string> imageFiles)
         {
             var tracker = new CellTracker();
+            _ibidiPlotFrames.Clear();
             // When TotalFrameCount is not set, the number of listed files is used. Unreadable
             // files are still counted in it.
             int totalFrames = _migrationSettings.TotalFrameCount > 0 ? _migrationSettings.TotalFrameCount : imageFiles.Count;
@@ -565,7 +567,7 @@ namespace vellefen
             // Compose ibidi video if enabled
             if (_migrationSettings.ComposeIbidiVideoMP4 && _ibidiPlotFrames.Count > 0)
             {
-                ComposeIbidiVideo();
+                ComposeIbidiVideo("ibidi_trajectory_plot.mp4");
             }
             
             // Create annotated video
@@ -574,7 +576,7 @@ namespace vellefen
 
         private void CreateAnnotatedVideo(string videoPath, List<Track> tracks)
         {
-            string outputPath = Path.Combine(_migrationSettings.OutputImageAnalysisFolder, "annotated_tracks.mp4");
+            string outputPath = Path.Combine(_migrationSettings.OutputImageAnalysisFolder, $"annotated_tracks_{Path.GetFileNameWithoutExtension(videoPath)}.mp4");
             
             using var capture = new VideoCapture(videoPath);
             if (!capture.IsOpened())
@@ -1142,7 +1144,7 @@ namespace vellefen
         /// <summary>
         /// Composes generated ibidi plots into a video file.
         /// </summary>
-        private void ComposeIbidiVideo()
+        private void ComposeIbidiVideo(string fileName)
         {
             if (_ibidiPlotFrames.Count == 0)
             {
@@ -1152,7 +1154,7 @@ namespace vellefen
 
             try
             {
-                string outputPath = Path.Combine(_migrationSettings.OutputImageAnalysisFolder, "ibidi_trajectory_plot.mp4");
+                string outputPath = Path.Combine(_migrationSettings.OutputImageAnalysisFolder, fileName);
 
                 OnStatusUpdate($"Composing ibidi plot video from {_ibidiPlotFrames.Count} frames...", string.Empty);
 

@@ -5,11 +5,14 @@ namespace vellefen.Tests;
 
 public class CellMigrationAnalysisTests
 {
-    /// <summary>Runs the cell migration analyser on ten frames of four cells that move 4 px down per frame.</summary>
-    public static AnalyzeCellMigration.AnalyzeCellMigrationSetting RunOnMovingCells(AssayType assay)
+    /// <summary>Runs the cell migration analyser on ten frames of four cells that move 4 px down per frame, or on the given input folder.</summary>
+    public static AnalyzeCellMigration.AnalyzeCellMigrationSetting RunOnMovingCells(AssayType assay, string? input = null)
     {
-        var input = TestImages.NewFolder("cells-in");
-        TestImages.WriteCellFrames(input, frames: 10, cells: 4, (c, f) => new Point(50 + c * 50, 60 + f * 4));
+        if (input == null)
+        {
+            input = TestImages.NewFolder("cells-in");
+            TestImages.WriteCellFrames(input, frames: 10, cells: 4, (c, f) => new Point(50 + c * 50, 60 + f * 4));
+        }
         var output = TestImages.NewFolder("cells-out");
         var settings = new AnalyzeCellMigration.AnalyzeCellMigrationSetting
         {
@@ -40,5 +43,32 @@ public class CellMigrationAnalysisTests
         Assert.True(File.Exists(Path.Combine(output, "migration_metrics.csv")));
         Assert.True(new FileInfo(Path.Combine(output, "annotated_tracks.mp4")).Length > 0);
         Assert.Equal(10, Directory.GetFiles(Path.Combine(output, "ibidi_plots"), "*.png").Length);
+    }
+
+    [Fact]
+    public void AnalyzeFolder_TwoVideos_KeepsEachVideosAnnotatedAndPlotVideo()
+    {
+        var input = TestImages.NewFolder("videos-in");
+        foreach (var (name, frames) in new[] { ("a", 6), ("b", 4) })
+        {
+            var stills = TestImages.NewFolder("video-frames");
+            TestImages.WriteCellFrames(stills, frames, cells: 3, (c, f) => new Point(50 + c * 50, 60 + f * 4));
+            using var writer = new VideoWriter(Path.Combine(input, name + ".mp4"), FourCC.FromString("mp4v"), 5, new Size(256, 256));
+            foreach (var still in Directory.GetFiles(stills).Order())
+            {
+                using var frame = Cv2.ImRead(still);
+                writer.Write(frame);
+            }
+        }
+
+        var output = RunOnMovingCells(AssayType.Chemotaxis, input).OutputImageAnalysisFolder;
+
+        // Each video's plot video holds its own frames only.
+        foreach (var (name, frames) in new[] { ("a", 6), ("b", 4) })
+        {
+            Assert.True(new FileInfo(Path.Combine(output, $"annotated_tracks_{name}.mp4")).Length > 0, name);
+            using var plots = new VideoCapture(Path.Combine(output, $"ibidi_trajectory_plot_{name}.mp4"));
+            Assert.Equal(frames, plots.FrameCount);
+        }
     }
 }
