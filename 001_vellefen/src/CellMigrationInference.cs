@@ -319,9 +319,9 @@ public class CellMigrationInference : IDisposable
                 binary.ConvertTo(binary8u, MatType.CV_8UC1);
 
                 // Connected component analysis
-                var stats = new Mat();
-                var centroids = new Mat();
-                var labels = new Mat();
+                using var stats = new Mat();
+                using var centroids = new Mat();
+                using var labels = new Mat();
                 // Uses OpenCV's default 8-connectivity. Touching foreground blobs merge into one
                 // component, giving one centroid.
                 int numComponents = Cv2.ConnectedComponentsWithStats(binary8u, labels, stats, centroids);
