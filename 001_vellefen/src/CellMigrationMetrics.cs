@@ -492,8 +492,8 @@ public class CellMigrationMetrics
     /// </summary>
     public string GetCsvRow()
     {
-        // Uses the current culture's number format. A culture with decimal commas would collide
+        // Uses the invariant culture's number format, so decimal points never collide
         // with the comma separators.
-        return $"{TotalTracks},{TotalValidTracks},{MovingCells},{NonMovingCells},{MovingCellsPercentage:F2},{MeanSpeedAllCells:F4},{MeanSpeedMovingCells:F4},{MeanVelocityAllCells:F4},{MeanVelocityMovingCells:F4},{TotalAccumulatedDistance:F2},{MeanAccumulatedDistance:F2},{TotalEuclideanDistance:F2},{MeanEuclideanDistance:F2},{MeanDirectness:F4}";
+        return FormattableString.Invariant($"{TotalTracks},{TotalValidTracks},{MovingCells},{NonMovingCells},{MovingCellsPercentage:F2},{MeanSpeedAllCells:F4},{MeanSpeedMovingCells:F4},{MeanVelocityAllCells:F4},{MeanVelocityMovingCells:F4},{TotalAccumulatedDistance:F2},{MeanAccumulatedDistance:F2},{TotalEuclideanDistance:F2},{MeanEuclideanDistance:F2},{MeanDirectness:F4}");
     }
 }
