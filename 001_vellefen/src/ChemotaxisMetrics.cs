@@ -278,22 +278,22 @@ namespace vellefen
         }
 
         /// <summary>
-        /// Column order must match GetCsvHeader. Numbers use the current culture, so a comma
-        /// decimal separator would break the columns.
+        /// Column order must match GetCsvHeader. Numbers use the invariant culture, so the decimal
+        /// separator is always a period.
         /// </summary>
         public string GetCsvRow()
         {
             return $"{ValidTrackCount}," +
-                   $"{FMI_Parallel:F6}," +
-                   $"{FMI_Perpendicular:F6}," +
-                   $"{CenterOfMassX:F2}," +
-                   $"{CenterOfMassY:F2}," +
-                   $"{CenterOfMassLength:F2}," +
-                   $"{MeanDirectness:F6}," +
-                   $"{MeanEuclideanDistance:F2}," +
-                   $"{MeanAccumulatedDistance:F2}," +
-                   $"{MeanVelocity:F2}," +
-                   $"{RayleighTestPValue:F6}";
+                   FormattableString.Invariant($"{FMI_Parallel:F6},") +
+                   FormattableString.Invariant($"{FMI_Perpendicular:F6},") +
+                   FormattableString.Invariant($"{CenterOfMassX:F2},") +
+                   FormattableString.Invariant($"{CenterOfMassY:F2},") +
+                   FormattableString.Invariant($"{CenterOfMassLength:F2},") +
+                   FormattableString.Invariant($"{MeanDirectness:F6},") +
+                   FormattableString.Invariant($"{MeanEuclideanDistance:F2},") +
+                   FormattableString.Invariant($"{MeanAccumulatedDistance:F2},") +
+                   FormattableString.Invariant($"{MeanVelocity:F2},") +
+                   FormattableString.Invariant($"{RayleighTestPValue:F6}");
         }
     }
 }

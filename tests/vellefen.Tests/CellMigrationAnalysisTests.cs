@@ -1,3 +1,4 @@
+using System.Globalization;
 using OpenCvSharp;
 using Xunit;
 
@@ -43,6 +44,28 @@ public class CellMigrationAnalysisTests
         Assert.True(File.Exists(Path.Combine(output, "migration_metrics.csv")));
         Assert.True(new FileInfo(Path.Combine(output, "annotated_tracks.mp4")).Length > 0);
         Assert.Equal(10, Directory.GetFiles(Path.Combine(output, "ibidi_plots"), "*.png").Length);
+    }
+
+    [Fact]
+    public void AnalyzeFolder_UnderADecimalCommaCulture_WritesMetricsRowsWithTheHeadersColumns()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var output = RunOnMovingCells(AssayType.Chemotaxis).OutputImageAnalysisFolder;
+
+            foreach (var file in new[] { "chemotaxis_metrics.csv", "migration_metrics.csv" })
+            {
+                var rows = File.ReadAllLines(Path.Combine(output, file)).Select(line => line.Split(',')).ToList();
+                Assert.All(rows.Skip(1), row => Assert.Equal(rows[0].Length, row.Length));
+                Assert.All(rows.Skip(1).SelectMany(row => row), cell => double.Parse(cell, CultureInfo.InvariantCulture));
+            }
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
