@@ -313,8 +313,8 @@ namespace vellefen
         }
 
         /// <summary>
-        /// Entries are keyed by well number. Values go through Convert.ToInt32, so "r=149.5" fails
-        /// to parse and that line is dropped.
+        /// Entries are keyed by well number. Well and center values go through Convert.ToInt32, so
+        /// "centerX=824.5" fails to parse and that line is dropped.
         /// </summary>
         public static Dictionary<int, Spheroid> getSpheroids(string description)
         {
@@ -364,7 +364,7 @@ namespace vellefen
                                 }
                                 else if (subParts[0].Trim().ToLower() == "r")
                                 {
-                                    r = (float)Convert.ToInt32(subParts[1]);
+                                    r = float.Parse(subParts[1], CultureInfo.InvariantCulture);
                                 }
                             }
                         }
