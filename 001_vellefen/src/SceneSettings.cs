@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml.Serialization;
 
 namespace vellefen
@@ -173,11 +174,10 @@ namespace vellefen
                      woundHealingFile.Recording.Frames != null)
                 {
                     Errors = woundHealingFile.ErrorMessage;
-                    // The array is sized by the TotalFrames attribute, not by the Frames list
-                    // count, so a file whose list is shorter makes the indexing throw into the
-                    // catch below, leaving Frames partly filled.
-                    Frames = new FrameInfo[woundHealingFile.Recording.TotalFrames];
-                    TotalFrames = woundHealingFile.Recording.TotalFrames;
+                    // The array is sized by the smaller of the TotalFrames attribute and the
+                    // Frames list count, so a file whose list is shorter leaves no empty slots.
+                    TotalFrames = Math.Min(woundHealingFile.Recording.TotalFrames, woundHealingFile.Recording.Frames.Count());
+                    Frames = new FrameInfo[TotalFrames];
                     for (int i = 0; i < TotalFrames; i++)
                     {
                         XMLWoundHealingTrackingFile.Frame frame = woundHealingFile.Recording.Frames[i];
