@@ -8,7 +8,7 @@ namespace vellefen.Tests;
 public class ReportToolTests
 {
     /// <summary>The settings as MainWindow hands them to ReportTool: the plan's experiment with its analyser run, then ConvertAnalyzerOutputToWellSettings.</summary>
-    private static ExperimentSettings Experiment(ImageAnalyzerSettings analysis, string name)
+    private static ExperimentSettings Experiment(ImageAnalyzerSettings analysis, string name, params ImageAnalyzerSettings[] moreWells)
     {
         var experiment = new ExperimentSettings
         {
@@ -18,6 +18,7 @@ public class ReportToolTests
             SecondsPerFrame = analysis.SecondsPerFrame,
             ImageAnalyzerSettings = { analysis },
         };
+        experiment.ImageAnalyzerSettings.AddRange(moreWells);
         experiment.ConvertAnalyzerOutputToWellSettings();
         return experiment;
     }
@@ -92,6 +93,22 @@ public class ReportToolTests
         var zip = Directory.GetFiles(Path.GetDirectoryName(analysis.OutputImageAnalysisFolder)!).Single(f => f.StartsWith(uploads) && f.EndsWith(".zip"));
         using var archive = ZipFile.OpenRead(zip);
         Assert.Contains("Angiogenesis Assay Report.pdf", archive.Entries.Select(e => e.FullName));
+    }
+
+    [Fact]
+    public void RunAngiogenesisReport_SingleTimePointWithAWellBlockedByTheLicence_StillReportsTheAnalysedWell()
+    {
+        var analysed = AngiogenesisAnalysisTests.RunOnTubeNetwork(frames: 1);
+        var blocked = AngiogenesisAnalysisTests.RunOnTubeNetwork(frames: 1, gate: _ => Task.FromResult(AnalyzerManifestGateResponse.Deny("No positions left")));
+        blocked.WellID = 2;
+        blocked.WellName = "A2";
+        var experiment = Experiment(analysed, "Angiogenesis Tube Formation Experiment", blocked);
+        var reportOut = Path.Combine(TestImages.NewFolder("angio-report"), "report_out");
+
+        ReportTool.RunAngiogenesisReport(experiment, reportOut);
+
+        var pages = PdfText.Pages(Path.Combine(reportOut, "Angiogenesis Assay Report.pdf"));
+        Assert.Contains(pages, page => page.Contains("Well: A1"));
     }
 
     [Fact]

@@ -813,10 +813,10 @@ namespace vellefen
                 SceneSettings scene = wells[iWell].Scenes[0];
 
                 var frameArray = GetFrameDataArray(scene, mode);
-                if (frameArray == null)
+                if (frameArray == null || frameArray.Count == 0)
                     continue;
 
-                // Assumes the array has at least one frame when it is not null.
+                // Empty arrays are skipped above, so the first frame exists here.
                 FrameData fdata = frameArray[0];
                 double val = 0;
 
