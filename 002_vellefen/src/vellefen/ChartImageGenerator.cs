@@ -128,7 +128,9 @@ namespace vellefen
                                     {
                                         var dataPoint = new DataPoint(point.X, point.Y);
 
-                                        string? resolvedLabel = ResolveCategoryLabel(point, chartInfo, dataPoint.XValue, fallbackCategoryIndex);
+                                        string? resolvedLabel = string.IsNullOrWhiteSpace(point.Name) && categoryLabels.TryGetValue(dataPoint.XValue, out var mappedLabel)
+                                            ? mappedLabel
+                                            : ResolveCategoryLabel(point, chartInfo, dataPoint.XValue, fallbackCategoryIndex);
                                         if (!string.IsNullOrWhiteSpace(resolvedLabel))
                                         {
                                             string effectiveLabel = resolvedLabel;
@@ -228,11 +230,9 @@ namespace vellefen
                 return;
             }
 
-            // For Bar the categories run along the vertical side of the image. The code targets
-            // AxisY here to match the overlay suppression below.
-            var axis = chartInfo.Type == ChartInfo.ChartType.Bar
-                ? chart.ChartAreas[0].AxisY
-                : chart.ChartAreas[0].AxisX;
+            // For Bar the categories run along the vertical side of the image, but the category
+            // axis is still AxisX, matching the overlay suppression below.
+            var axis = chart.ChartAreas[0].AxisX;
 
             double minPosition = orderedPositions.First();
             double maxPosition = orderedPositions.Last();
@@ -368,9 +368,7 @@ namespace vellefen
                 return;
             }
 
-            var axis = chartType == ChartInfo.ChartType.Bar
-                ? chart.ChartAreas[0].AxisY
-                : chart.ChartAreas[0].AxisX;
+            var axis = chart.ChartAreas[0].AxisX;
             axis.LabelStyle.Enabled = false;
             axis.MajorTickMark.Enabled = false;
         }
