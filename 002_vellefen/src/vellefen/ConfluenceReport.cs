@@ -581,9 +581,11 @@ namespace vellefen
             string timeIntervalLabel = GetBaseIntervalLabelCSV(maxTimeInterval);
 
             sb.Append(EncloseStringForCSV(string.Format("Time Point ({0})", timeIntervalLabel), true));
-            foreach (var well in ExperimentSet.WellSettings)
+            foreach (TrackRecording recording in recordings)
             {
-                sb.Append(EncloseStringForCSV(string.Format("{0} {1}", ChartSpec[metricType], well.Name), false));
+                // A well's column is headed by its well's name, a treatment group's by the group.
+                var well = ExperimentSet.WellSettings.FirstOrDefault(w => w.Id == recording.WellId);
+                sb.Append(EncloseStringForCSV(string.Format("{0} {1}", ChartSpec[metricType], well?.Name ?? recording.WellName), false));
             }
 
             sb.Append("\r\n");
