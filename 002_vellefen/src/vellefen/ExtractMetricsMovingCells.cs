@@ -330,7 +330,7 @@ namespace vellefen
                     ChemotaxisTrackRecording.GridAcitivtyPerFrame frameActivity = new ChemotaxisTrackRecording.GridAcitivtyPerFrame();
                     rec.GridActivityByFrame.Add(frameActivity);
                     // Activity sums are divided by the largest row sum, giving a 0..1 profile; an
-                    // all-zero frame divides 0 by 0 and yields NaN.
+                    // all-zero frame keeps its zero sums.
                     double max = System.Double.MinValue;
                     frameActivity.GridActivityByRow = new List<double>();
                     for (int r = 0; r < frame.numRows; r++)
@@ -345,7 +345,8 @@ namespace vellefen
                     }
                     for (int r = 0; r < frame.numRows; r++)
                     {
-                        frameActivity.GridActivityByRow[r] /= max;
+                        if (max > 0)
+                            frameActivity.GridActivityByRow[r] /= max;
                     }
 
 
@@ -376,7 +377,8 @@ namespace vellefen
                     }
                     for (int c = 0; c < frame.numCols; c++)
                     {
-                        frameActivity.GridActivityByCol[c] /= max;
+                        if (max > 0)
+                            frameActivity.GridActivityByCol[c] /= max;
                     }
 
                     frameActivity.GridCellCountByCol = new List<double>();
