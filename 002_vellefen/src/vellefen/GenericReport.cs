@@ -303,8 +303,8 @@ namespace vellefen
         {
             try
             {
-                // CreateReport does its own setup. All exceptions below are only written to the
-                // console; GenericReportDone is not raised from here.
+                // CreateReport does its own setup. Exceptions below are written to the console
+                // and passed on to the caller.
                 ImagesFolder = ReportFolder + "\\images";
                 if (!Directory.Exists(ImagesFolder))
                 {
@@ -340,6 +340,7 @@ namespace vellefen
             catch (Exception e)
             {
                 Console.WriteLine("Error in CreateReport: " + e.Message);
+                throw;
             }
         }
 
