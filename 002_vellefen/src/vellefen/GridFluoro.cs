@@ -163,6 +163,7 @@ namespace vellefen
                     for (i = 0; i < numberFrames; i++)
                     {
                         section.DataPoints[i] = new ChartData.ChartDataPoint();
+                        time = i * (double)ExperimentSet.SecondsPerFrame / 3600;
                         // add 0s to front of section if tac hasn't started yet
                         if (i >= cell.StartFrame && (i < cell.StartFrame + cell.TotalFrames))
                         {
@@ -178,8 +179,7 @@ namespace vellefen
                                 section.DataPoints[i].Y = cell.PercentFluoresced[i - cell.StartFrame];
                             }
 
-                            // X comes from the previous iteration, so frames 0 and 1 both get X =
-                            // 0 and each later point lags one frame behind the CSV time.
+                            // X is the time of this frame in hours, matching the CSV time.
                             section.DataPoints[i].X = time;
                         }
                         // ADW HACK for fluoro XY track board points need to go to zero before assay starts.
@@ -190,7 +190,6 @@ namespace vellefen
                             section.DataPoints[i].Y = 0;
                             section.DataPoints[i].X = time;
                         }
-                        time = i * (double)ExperimentSet.SecondsPerFrame / 3600;                
                     }
                 }
             }
