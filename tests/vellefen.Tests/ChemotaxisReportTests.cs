@@ -194,6 +194,21 @@ public class ChemotaxisReportTests
     }
 
     [Fact]
+    public void TCellAttackReport_Create_TimesASynapseThatOpensLateInTheRecordingToItsTargetsDeath()
+    {
+        // The effector sits on the target from frame 3; past 30 min of contact (frame 5) the synapse opens, and the target dies at frame 6.
+        var folder = TestImages.NewFolder("tcell-death");
+        var experiment = Experiment(AssayType.Chemotaxis, "", 900, 1800, WriteTracks(folder, "wellD", 8,
+            new Track(0, 0, Still(100, 20, 8), "PATHOGEN", DeadFrom: 6),
+            new Track(1, 3, Still(102, 22, 5), "TCELL")));
+
+        var csv = CsvZip(Run(new TCellAttackReport(experiment), experiment, folder));
+
+        // 30 min from synapse to the last frame in contact with the dead target: the first bin.
+        AssertNumbers(new[] { 1.0, 0, 0, 0, 0, 0, 0 }, Column(csv["Wells_Histogram Synapse Time to Cell Death.csv"], "wellD"));
+    }
+
+    [Fact]
     public void CRN1Report_Create_MeasuresCytotoxicityAgainstAControlWellsTargets_AndAddsCalciumCharts()
     {
         var folder = TestImages.NewFolder("crn1");

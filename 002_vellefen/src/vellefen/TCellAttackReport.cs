@@ -16,7 +16,6 @@ namespace vellefen
     /// </summary>
     public class TCellAttackReport : FullChemotaxisReport
     {
-        private double[] MaxTCellToPathogenRatio;
         protected const string AvePathogensKilledPerAllTCell_Chart_Title = "Average Number Targets Killed per All Visible Effector Cells";
         protected const string AvePathogensKilledPerActiveTCell_Chart_Title = "Average Number Targets Killed per Visible Active Effector Cells";
         protected const string Effective_Attacks_Ratio_Total_T_Cells_Chart_Title = "Histogram of Effective Visible Serial Synapse - Percent of Effectors vs Kill Count";
@@ -1616,8 +1615,8 @@ namespace vellefen
             apd.CytotoxicityPerInterval = Enumerable.Repeat(0.0, rec.IntervalCount).ToArray();
             rec.AccumulatedCellDeathNormalizedByTCellRatioInInterval = Enumerable.Repeat(0.0, rec.IntervalCount).ToArray();
             rec.TCellsNormalizedPerInterval = Enumerable.Repeat(0.0, rec.IntervalCount).ToArray();
-            // A shared field, reallocated for each recording.
-            MaxTCellToPathogenRatio = Enumerable.Repeat(0.0, rec.IntervalCount).ToArray();
+            // A local array, allocated for each recording.
+            double[] MaxTCellToPathogenRatio = Enumerable.Repeat(0.0, rec.IntervalCount).ToArray();
             if (rec.ApoptoticAnalysisDataFullDuration?.PathogenCellsLivingPerInterval == null ||
                 rec.ApoptoticAnalysisDataFullDuration.RatioOfTcellsToPathogensInterval == null)
             {
@@ -2507,10 +2506,9 @@ namespace vellefen
                                                 }
                                                 if (ae != null)
                                                 {
-                                                    // While contact lasts, StopFrameGT holds the contact
-                                                    // duration in frames. Only when contact breaks is it
-                                                    // replaced by the global frame index.
-                                                    ae.StopFrameGT = (int)(contactDuration / ((ChemotaxisTrackRecording)rec).SecondsBetweenFrames);
+                                                    // While contact lasts, StopFrameGT holds the current
+                                                    // global frame index.
+                                                    ae.StopFrameGT = globalTimeIndex;
                                                 }
                                                 // check for death.
                                                 if (cell.Positions != null && cell.TotalFrames > 0 && cell.Positions[cell.TotalFrames - 1].IsDead && therapyActive)
