@@ -318,13 +318,13 @@ namespace vellefen
                     );
                     break;
 
-                // The callout starts 70px below the element's bottom, while the arrow sits 5px
-                // below it.
+                // The callout starts 20px below the element's bottom, where the arrow's base ends,
+                // while the arrow sits 5px below it.
                 case ArrowDirection.Up:
                     // Position callout below the element, arrow pointing up
                     calloutPosition = new Point(
                         adornedRect.Left + (adornedRect.Width - calloutSize.Width) / 2,
-                        adornedRect.Bottom + 20 + 50
+                        adornedRect.Bottom + 20
                     );
                     arrowPosition = new Point(
                         adornedRect.Left + adornedRect.Width / 2 - 15,
@@ -349,8 +349,8 @@ namespace vellefen
                 case ArrowDirection.Right:
                     // Position callout to the left of the element, arrow pointing right
                     calloutPosition = new Point(
-                        adornedRect.Left - calloutSize.Width - 20 - 600,
-                        adornedRect.Top + (adornedRect.Height - calloutSize.Height) / 2 + 100
+                        adornedRect.Left - calloutSize.Width - 20,
+                        adornedRect.Top + (adornedRect.Height - calloutSize.Height) / 2
                     );
                     arrowPosition = new Point(
                         adornedRect.Left - 20,
@@ -367,10 +367,19 @@ namespace vellefen
             }
 
             // Ensure callout is not positioned off-screen (general boundary check)
-            if (calloutPosition.X < 0)
+            if (window != null)
             {
-                // Any negative X is snapped to 10, regardless of how far left it was.
-                calloutPosition.X = 10; // Align with left edge
+                try
+                {
+                    var leftScreenPos = AdornedElement.TransformToAncestor(window)
+                        .Transform(calloutPosition);
+                    if (leftScreenPos.X < 0)
+                    {
+                        // A callout past the window's left edge is shifted so its left edge sits 10px inside.
+                        calloutPosition.X += 10 - leftScreenPos.X; // Align with left edge
+                    }
+                }
+                catch (Exception) { }
             }
 
             // Check if callout is off the right edge of the window
