@@ -154,12 +154,20 @@ namespace vellefen
             // If it's a FrameworkElement, make sure it's visible and loaded
             if (targetControl is FrameworkElement fe)
             {
-                // The adorner is deferred until the control's Loaded event fires. The handler is
-                // never removed, so it runs on every later Loaded as well.
+                // The adorner is deferred until the control's Loaded event fires. The handler
+                // removes itself on its first run.
                 if (!fe.IsLoaded)
                 {
                     // Wait for control to load
-                    fe.Loaded += (s, e) => ShowAdornerForControl(targetControl, step);
+                    int stepIndex = _currentStepIndex;
+                    RoutedEventHandler? onLoaded = null;
+                    onLoaded = (s, e) =>
+                    {
+                        fe.Loaded -= onLoaded;
+                        if (_tourActive && _currentStepIndex == stepIndex)
+                            ShowAdornerForControl(targetControl, step);
+                    };
+                    fe.Loaded += onLoaded;
                     return;
                 }
             }
