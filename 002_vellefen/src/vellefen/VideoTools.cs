@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Text.Json;
 using BitMiracle.LibTiff.Classic;
 using System.Xml.Linq;
@@ -183,16 +184,16 @@ namespace vellefen
                         // even if it is present.
                         if (imageElement == null) return ome;
 
-                        // int.Parse and float.Parse use the current culture. A malformed value
-                        // throws into the catch below, and the fields assigned before it keep
-                        // their parsed values.
+                        // int.Parse uses the current culture and float.Parse the invariant culture. A
+                        // malformed value throws into the catch below, and the fields assigned before it
+                        // keep their parsed values.
                         ome.SizeX = int.Parse(imageElement.Attribute("SizeX")?.Value ?? "-1");
                         ome.SizeY = int.Parse(imageElement.Attribute("SizeY")?.Value ?? "-1");
                         ome.SizeZ = int.Parse(imageElement.Attribute("SizeZ")?.Value ?? "-1");
                         ome.SizeC = int.Parse(imageElement.Attribute("SizeC")?.Value ?? "-1");
                         ome.SizeT = int.Parse(imageElement.Attribute("SizeT")?.Value ?? "-1");
-                        ome.PhysicalSizeX = float.Parse(imageElement.Attribute("PhysicalSizeX")?.Value ?? "0");
-                        ome.PhysicalSizeY = float.Parse(imageElement.Attribute("PhysicalSizeY")?.Value ?? "0");
+                        ome.PhysicalSizeX = float.Parse(imageElement.Attribute("PhysicalSizeX")?.Value ?? "0", CultureInfo.InvariantCulture);
+                        ome.PhysicalSizeY = float.Parse(imageElement.Attribute("PhysicalSizeY")?.Value ?? "0", CultureInfo.InvariantCulture);
                         ome.TimeIncrement = int.Parse(imageElement.Attribute("TimeIncrement")?.Value ?? "-1");
 
                         // Elements() returns an empty sequence rather than null, so the loop
