@@ -249,7 +249,7 @@ namespace vellefen
 					//Find peak speed index
 					double peakSize = 6;
 					int positionCount = 0;
-					for (int i = 0; i < fitIndices.Count; i++)
+					for (int i = 0; i < ddVector.Count(); i++)
 					{
 						if (ddVector[i] >= peakSize)
 						{
