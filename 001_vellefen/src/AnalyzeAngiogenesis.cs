@@ -845,7 +845,7 @@ public class AnalyzeAngiogenesis : ImageAnalyzerGeneric
 
         frame.Tubes = tubeList;
         frame.Branches = branchPoints;
-        frame.TotalTubeLengthMicrons = (float)tubes.Sum(t => t.Count) * (float)_settings.MicronsPerPixel;
+        frame.TotalTubeLengthMicrons = tubes.Sum(t => t.Count) * (float)_settings.MicronsPerPixel;
 
         // Create composite image
         if (File.Exists(srcImagePath) && File.Exists(skeletonOutputPath))

@@ -387,7 +387,7 @@ namespace vellefen
             /// <returns></returns>
             public int GetCellFrameIndexFromGlobalFrameIndex(int globalTime)
             {
-                return (int)(globalTime - StartFrame);
+                return globalTime - StartFrame;
             }
 
 
@@ -945,7 +945,7 @@ namespace vellefen
         /// </summary>
         public int getStartFrame(int interval, double EvaluationIntervalSeconds)
         {
-            var f = (int)(((double)interval * (double)EvaluationIntervalSeconds) / (double)SecondsBetweenFrames);
+            var f = (int)((interval * (double)EvaluationIntervalSeconds) / SecondsBetweenFrames);
             return f;
         }
 
@@ -967,7 +967,7 @@ namespace vellefen
 
         public int getFrameIndexFromInterval(int interval, double EvaluationIntervalSeconds)
         {
-            var frameIndex = (int)((interval * (double)EvaluationIntervalSeconds) / (double)this.SecondsBetweenFrames);
+            var frameIndex = (int)((interval * (double)EvaluationIntervalSeconds) / this.SecondsBetweenFrames);
             return frameIndex;
         }
 
@@ -977,7 +977,7 @@ namespace vellefen
         /// </summary>
         public int getInterval(int frameIndexGlobalTime, double EvaluationIntervalSeconds)
         {
-            int interval = (int)(((double)frameIndexGlobalTime * (double)this.SecondsBetweenFrames) / (double)EvaluationIntervalSeconds);
+            int interval = (int)((frameIndexGlobalTime * this.SecondsBetweenFrames) / (double)EvaluationIntervalSeconds);
             return interval;
         }
 

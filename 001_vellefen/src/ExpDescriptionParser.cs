@@ -221,7 +221,7 @@ namespace vellefen
             }
             try
             {
-                int r = (int)int.Parse(result, CultureInfo.InvariantCulture);
+                int r = int.Parse(result, CultureInfo.InvariantCulture);
                 return r;
             }
             catch

@@ -304,7 +304,7 @@ namespace vellefen
             }
             u /= Enumerable.Count(inArray);
             std = Math.Sqrt(u);
-            sem = std / Math.Sqrt((double)Enumerable.Count(inArray));
+            sem = std / Math.Sqrt(Enumerable.Count(inArray));
         }
 
         /// <summary>
@@ -414,7 +414,7 @@ namespace vellefen
                     minFramesThreshold = 1;
 
                 //define # of frames per evalutaion interval, i.e. how many frames do we need to evaluate to create one interval
-                int framesPerInterval = (int)((double)this.EvaluationIntervalSeconds / rec.SecondsBetweenFrames);
+                int framesPerInterval = (int)(this.EvaluationIntervalSeconds / rec.SecondsBetweenFrames);
 
                 if (rec.Cells == null)
                 {
@@ -547,7 +547,7 @@ namespace vellefen
                 {
                     ChemotaxisTrackRecording.TrackPointF[] positions = cell.Positions;
                     for (int p = 0; p < positions.Length; p++)
-                        positions[p].MicronsPerPixel = (double)MicronsPerPixel;
+                        positions[p].MicronsPerPixel = MicronsPerPixel;
 
                     ChemotaxisTrackRecording.TrackPointF first = cell.Positions[0];
 

@@ -611,7 +611,7 @@ namespace vellefen
             if (ltCell != null && ltCell.Count > 0 )
             {
                 // A fraction from 0 to 1; the chart converts it to percent.
-                rec.PercentOfTCellsActive = (double)rec.AveActiveTCells / ltCell.Count;
+                rec.PercentOfTCellsActive = rec.AveActiveTCells / ltCell.Count;
             }
             else
             {
@@ -1692,8 +1692,8 @@ namespace vellefen
                 {
                     var t = (double)rec.ApoptoticAnalysisDataFullDuration.NetTargetCellDeathPerInterval[i];
                     var y = (double)rec.ApoptoticAnalysisDataFullDuration.NetTargetCellDeathPerInterval[i - 1];
-                    var tOverMax = t / (double)rec.MaxPathogenCells;
-                    var yOverMax = y / (double)rec.MaxPathogenCells;
+                    var tOverMax = t / rec.MaxPathogenCells;
+                    var yOverMax = y / rec.MaxPathogenCells;
             
                     // The rate is the absolute change of normalized net death between consecutive
                     // intervals. Interval 0 stays 0.
@@ -1702,8 +1702,8 @@ namespace vellefen
                 }
             }
             // With MaxPathogenCells 0 this double division gives NaN or infinity at index 0.
-            rec.AccumulatedCellDeathNormalizedInInterval[0] = (double)rec.ApoptoticAnalysisDataFullDuration.NetTargetCellDeathPerInterval[0] / (double)rec.MaxPathogenCells;
-            for (int i = 1; i < ((double[])rec.AccumulatedCellDeathNormalizedInInterval).Count<double>(); i++)
+            rec.AccumulatedCellDeathNormalizedInInterval[0] = (double)rec.ApoptoticAnalysisDataFullDuration.NetTargetCellDeathPerInterval[0] / rec.MaxPathogenCells;
+            for (int i = 1; i < rec.AccumulatedCellDeathNormalizedInInterval.Count<double>(); i++)
             {
                 if (rec.MaxPathogenCells == 0 || rec.isOnlyPathogenCells || rec.isOnlyTcells)
                 {
@@ -1711,7 +1711,7 @@ namespace vellefen
                 }
                 else
                 {
-                    rec.AccumulatedCellDeathNormalizedInInterval[i] = rec.AccumulatedCellDeathNormalizedInInterval[i - 1] +(double)rec.ApoptoticAnalysisDataFullDuration.NetTargetCellDeathPerInterval[i] / (double)rec.MaxPathogenCells;
+                    rec.AccumulatedCellDeathNormalizedInInterval[i] = rec.AccumulatedCellDeathNormalizedInInterval[i - 1] +(double)rec.ApoptoticAnalysisDataFullDuration.NetTargetCellDeathPerInterval[i] / rec.MaxPathogenCells;
                 }
 
                 if (rec.ApoptoticAnalysisDataFullDuration.RatioOfTcellsToPathogensInterval[i] == 0 || rec.isOnlyPathogenCells || rec.isOnlyTcells)
@@ -1743,7 +1743,7 @@ namespace vellefen
             int maxPathogenCellCounts = int.MinValue;
             // Net death over the recording is the spread between the highest and lowest living
             // count. Example: 50 and 12 give 38.
-            for (int i = 0; i < ((double[])rec.ApoptoticAnalysisDataFullDuration.PathogenLivingCellsNormalizedPerInterval).Count<double>(); i++)
+            for (int i = 0; i < rec.ApoptoticAnalysisDataFullDuration.PathogenLivingCellsNormalizedPerInterval.Count<double>(); i++)
             {
                 if (rec.ApoptoticAnalysisDataFullDuration.PathogenCellsLivingPerInterval[i] < minPathogenCellCounts)
                 {
@@ -2002,10 +2002,10 @@ namespace vellefen
 
             double maxTimeMinutes = 12 * 60;
             
-            double minTimeMinutes = ((ChemotaxisTrackRecording)rec).SecondsBetweenFrames / 60.0;
+            double minTimeMinutes = rec.SecondsBetweenFrames / 60.0;
             // Each bin is 8 frames long in minutes. Example: 120 s per frame gives 16 min bins
             // starting from 2 min. That makes (720 − 2) / 16 + 1 = 45, so 46 slots.
-            double bin_size = ((ChemotaxisTrackRecording)rec).SecondsBetweenFrames * 8.0 / 60.0; 
+            double bin_size = rec.SecondsBetweenFrames * 8.0 / 60.0; 
             int n2 = (int)((maxTimeMinutes - minTimeMinutes) / bin_size) + 1;
 
             rec.TimeToCellDeathHistogram = Enumerable.Repeat(0, n2 + 1).ToArray();
@@ -2066,13 +2066,13 @@ namespace vellefen
                     }
                 }
             }
-            for (int i = 0; i < ((double[])rec.TimeToCellDeathBinValues).Count<double>(); i++)
+            for (int i = 0; i < rec.TimeToCellDeathBinValues.Count<double>(); i++)
             {
-                rec.TimeToCellDeathBinValues[i] = (double)(i * bin_size + bin_size);
+                rec.TimeToCellDeathBinValues[i] = i * bin_size + bin_size;
             }
 
             double attackBinSize = 1d;
-            for (int i = 0; i < ((double[])rec.NumberOfAttacksBinValues).Count<double>(); i++)
+            for (int i = 0; i < rec.NumberOfAttacksBinValues.Count<double>(); i++)
             {
                 rec.NumberOfAttacksBinValues[i] =  (i*attackBinSize);
             }
@@ -2133,7 +2133,7 @@ namespace vellefen
 
             //calculation of histogram of number of targets killed and percent of effectors that kill from 0 to 10 (NO_CELLS_KILLED, 1,2,3,4,5,6,7,8,9 and >=10)
             double binSize = 1;
-            for (int i = 0; i < ((double[])rec.NumberOfEffectiveAttacksBinValues).Count<double>(); i++)
+            for (int i = 0; i < rec.NumberOfEffectiveAttacksBinValues.Count<double>(); i++)
             {
                 rec.NumberOfEffectiveAttacksBinValues[i] =  (i*binSize);
             }
@@ -2248,7 +2248,7 @@ namespace vellefen
                         {
                             foreach (var attackEvent in tcell.ContactEvents)
                             {
-                                var time = (attackEvent.StopFrameGT - attackEvent.StartFrameGT) * ((ChemotaxisTrackRecording)rec).SecondsBetweenFrames/60.0;
+                                var time = (attackEvent.StopFrameGT - attackEvent.StartFrameGT) * rec.SecondsBetweenFrames/60.0;
                                 if (time > maxTime)
                                 {
                                     maxTime = time;
@@ -2267,12 +2267,12 @@ namespace vellefen
             // The histogram range is fixed at 360 minutes, and bin values are reported in hours.
             // Example: 120 s per frame gives 16 min bins and (360 − 2) / 16 + 1 = 23, so 24 slots.
             maxTime = 360;
-            minTime = ((ChemotaxisTrackRecording)rec).SecondsBetweenFrames/60.0;
-            double bin_size = ((ChemotaxisTrackRecording)rec).SecondsBetweenFrames * 8.0 / 60.0;
+            minTime = rec.SecondsBetweenFrames/60.0;
+            double bin_size = rec.SecondsBetweenFrames * 8.0 / 60.0;
             n = (int)((maxTime - minTime) / bin_size) + 1;
             rec.TCellToPathogenContactDurationHistogram = Enumerable.Repeat(0, n + 1).ToArray();
             rec.TCellToPathogenContactDurationHistogramBinValues = Enumerable.Repeat(0.0, n + 1).ToArray();
-            for (int i = 0; i < ((double[])rec.TCellToPathogenContactDurationHistogramBinValues).Count<double>(); i++)
+            for (int i = 0; i < rec.TCellToPathogenContactDurationHistogramBinValues.Count<double>(); i++)
             {
                 rec.TCellToPathogenContactDurationHistogramBinValues[i] = (double)(i * bin_size +bin_size)/60;
             }
@@ -2287,7 +2287,7 @@ namespace vellefen
                         {
                             foreach (var attackEvent in tcell.ContactEvents)
                             {
-                                int index = (int)(((attackEvent.StopFrameGT - attackEvent.StartFrameGT)* ((ChemotaxisTrackRecording)rec).SecondsBetweenFrames/60.0 - minTime) / bin_size);
+                                int index = (int)(((attackEvent.StopFrameGT - attackEvent.StartFrameGT)* rec.SecondsBetweenFrames/60.0 - minTime) / bin_size);
                                 if (index < 0) index = 0;
                                 // Durations past the last bin are dropped.
                                 if (index <= rec.TCellToPathogenContactDurationHistogram.Length - 1)
@@ -2471,7 +2471,7 @@ namespace vellefen
                                                     ce = null;
                                                 }
                                             }
-                                            contactDuration += ((ChemotaxisTrackRecording)rec).SecondsBetweenFrames;
+                                            contactDuration += rec.SecondsBetweenFrames;
                                             // An attack starts only once accumulated contact is
                                             // strictly over
                                             // NumSecondTCellMustBeInContactWithPathogen. Example:
@@ -2519,7 +2519,7 @@ namespace vellefen
                                                         // The time to death is StopFrameGT minus
                                                         // StartFrameGT in frames, converted to seconds with
                                                         // the frame spacing.
-                                                        ae.TimeToTargetDeathSeconds = (ae.StopFrameGT - ae.StartFrameGT) * ((ChemotaxisTrackRecording)rec).SecondsBetweenFrames;
+                                                        ae.TimeToTargetDeathSeconds = (ae.StopFrameGT - ae.StartFrameGT) * rec.SecondsBetweenFrames;
                                                     }
                                                 }
                                             }
