@@ -15,7 +15,7 @@ public class AnalysisStartTests
     /// <summary>The assay the window parses (Enum.TryParse) from the tag of the item showing <paramref name="content"/>.</summary>
     private static AssayType AssayOfItem(string content)
     {
-        var xaml = XDocument.Load(Path.Combine(TestImages.RepoRoot, "002_vellefen", "src", "WpfApp1", "MainWindow.xaml"));
+        var xaml = XDocument.Load(Path.Combine(TestImages.RepoRoot, "src", "WpfApp1", "MainWindow.xaml"));
         var item = xaml.Descendants().Single(e => e.Name.LocalName == "ComboBoxItem" && (string?)e.Attribute("Content") == content);
         var tag = (string?)item.Attribute("Tag");
         Assert.True(Enum.TryParse(tag, out AssayType assay), tag);
