@@ -628,11 +628,11 @@ public class AnalyzeAngiogenesis : ImageAnalyzerGeneric
         var Height = src.Height;
 
         // Convert input Mat to a System.Drawing.Bitmap for use with QueueLinearFloodFiller
-        using var markUpInFloat32 = new Mat();
+        using var markUpIn8Bit = new Mat();
         // The Mat is scaled by 255 to map 0..1 float values onto 0..255 bytes for the bitmap flood
-        // filler. The variable name says Float32, but the matrix is 8-bit.
-        markUpIn.ConvertTo(markUpInFloat32, MatType.CV_8UC1, 255.0);
-        using var inputBitmap = markUpInFloat32.ToBitmap();
+        // filler.
+        markUpIn.ConvertTo(markUpIn8Bit, MatType.CV_8UC1, 255.0);
+        using var inputBitmap = markUpIn8Bit.ToBitmap();
         using var inputEditableBitmap = new EditableBitmap(inputBitmap, PixelFormat.Format32bppArgb);
 
         var filler = new QueueLinearFloodFiller(null)

@@ -76,18 +76,18 @@ namespace vellefen
                     for (int i = 0; i < WellAnalysisData.Count; i++)
                     {
                         var recording = WellAnalysisData[i];
-                        var houghRecording = recording as WoundHealingTrackRecording;
-                        if (houghRecording == null) continue;
+                        var woundRecording = recording as WoundHealingTrackRecording;
+                        if (woundRecording == null) continue;
                         var xmlData = recording.Data as XMLWoundHealingTrackingFile;
                         if (xmlData == null) continue;
-                        if(houghRecording.Treatment == d || houghRecording.WellName.ToUpper().Contains(d))
+                        if(woundRecording.Treatment == d || woundRecording.WellName.ToUpper().Contains(d))
                         {
                             if (!treatmentGroups.ContainsKey(d))
                             {
                                 treatmentGroups[d] = new List<WoundHealingTrackRecording>();
                                 maxRecordingFrames[d] = 0;
                             }
-                            treatmentGroups[d].Add(houghRecording);
+                            treatmentGroups[d].Add(woundRecording);
                             maxRecordingFrames[d] = Math.Max(maxRecordingFrames[d], xmlData.Recording.Frames.Count());
                         }
                     }

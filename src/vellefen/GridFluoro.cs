@@ -114,19 +114,19 @@ namespace vellefen
 
         protected override void ExtractAllMetrics()
         {
-            // Despite its name, this holds the maximum frame count over all wells and is then
-            // scaled to 70%. For example, 100 frames gives 70.
-            int minframes = 0;
+            // The maximum frame count over all wells, then scaled to 70%. For example, 100
+            // frames gives 70.
+            int durationFrames = 0;
             foreach (TrackRecording analysisData in WellAnalysisData)
             {
                 // This cast assumes every well holds XMLChemotaxisTrackingFile data; other data
                 // gives a NullReferenceException.
                 int numberFrames = (analysisData.Data as XMLChemotaxisTrackingFile).ChemoRecording.ChemotaxisFrames.Count();
-                minframes = Math.Max(minframes, numberFrames);
+                durationFrames = Math.Max(durationFrames, numberFrames);
             }
-            minframes = (70 * minframes) / 100;
+            durationFrames = (70 * durationFrames) / 100;
             ExtractMetricsMovingCells extractor = new ExtractMetricsMovingCells(WellAnalysisData, 
-                minframes * ExperimentSet.EvaluationIntervalSeconds, 
+                durationFrames * ExperimentSet.EvaluationIntervalSeconds, 
                 ExperimentSet.EvaluationIntervalSeconds, 
                 ExperimentSet.MicronsPerPixel, 
                 ExperimentSet.MovementThreshold, 

@@ -579,12 +579,12 @@ namespace vellefen
 
             //protect against out-of-range index 
             int lastIndex = normalizedPathogenCellsLivingAtInterval.Count - 1;
-            double ave_pathogen_at_interval = 0.0;
+            double pathogens_killed_at_end_of_fit = 0.0;
             if (lastIndex >= 0 && lastIndex < normalizedPathogenCellsLivingAtInterval.Count)
             {
-                // Despite the name, this is the killed count at the end of the fit: the fit Y
+                // The killed count at the end of the fit: the fit Y
                 // times the peak pathogen count.
-                ave_pathogen_at_interval =
+                pathogens_killed_at_end_of_fit =
                     normalizedPathogenCellsLivingAtInterval[lastIndex].Y * rec.MaxPathogenCells;
             }
 
@@ -592,7 +592,7 @@ namespace vellefen
             var ltCell = rec.TCellsTracks;
             if (ltCell != null && ltCell.Count > 0 && rec.AveTCells > 0)
             {
-                apop.AveNumPathogenKilledPerAllTCells = ave_pathogen_at_interval / rec.AveTCells;
+                apop.AveNumPathogenKilledPerAllTCells = pathogens_killed_at_end_of_fit / rec.AveTCells;
             }
             else
             {
@@ -601,7 +601,7 @@ namespace vellefen
 
             if (rec.NumberOfActiveTCells > 0 && rec.AveActiveTCells > 0 )
             {
-                apop.AveNumPathogenKilledPerActiveTCells = ave_pathogen_at_interval / rec.AveActiveTCells;
+                apop.AveNumPathogenKilledPerActiveTCells = pathogens_killed_at_end_of_fit / rec.AveActiveTCells;
             }
             else
             {

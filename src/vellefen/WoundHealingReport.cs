@@ -85,21 +85,21 @@ namespace vellefen
 					// separator.
 					string wellName = fileName.Substring(fileName.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
 
-					WoundHealingTrackRecording angioRecording = new WoundHealingTrackRecording() { WellName = wellName, WellId = wellSetting.Id };
-					angioRecording.OpenXMLDoc(fileName);
+					WoundHealingTrackRecording woundRecording = new WoundHealingTrackRecording() { WellName = wellName, WellId = wellSetting.Id };
+					woundRecording.OpenXMLDoc(fileName);
 
 					SceneSettings scene = new SceneSettings();
 					// The scene links the well settings to the recording just opened.
 					wellSetting.Scenes.Add(scene);
-					scene.Recording = angioRecording;
-					WellAnalysisData.Add(angioRecording);
+					scene.Recording = woundRecording;
+					WellAnalysisData.Add(woundRecording);
 
-					XMLAngiogenesisTrackingFile settings = angioRecording.Data as XMLAngiogenesisTrackingFile;
+					XMLAngiogenesisTrackingFile settings = woundRecording.Data as XMLAngiogenesisTrackingFile;
 					if (settings != null)
 					{
 						// The recording stores pixels per micron, the inverse of the file's
 						// microns per pixel.
-						angioRecording.PixelResolutionPixeslPerMicron = 1.0 / settings.Recording.MicronsPerPixel;
+						woundRecording.PixelResolutionPixeslPerMicron = 1.0 / settings.Recording.MicronsPerPixel;
 					}
 				}
 			}
