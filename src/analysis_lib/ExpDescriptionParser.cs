@@ -131,8 +131,7 @@ namespace vellefen
             }
             try
             {
-                float r = (float)float.Parse(result, CultureInfo.InvariantCulture);
-                return r;
+                return float.Parse(result, CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -221,8 +220,7 @@ namespace vellefen
             }
             try
             {
-                int r = int.Parse(result, CultureInfo.InvariantCulture);
-                return r;
+                return int.Parse(result, CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -256,8 +254,7 @@ namespace vellefen
             }
             try
             {
-                float f = (float)float.Parse(result, CultureInfo.InvariantCulture);
-                return f;
+                return float.Parse(result, CultureInfo.InvariantCulture);
             }
             catch
             {

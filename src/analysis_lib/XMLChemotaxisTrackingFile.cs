@@ -78,8 +78,7 @@ namespace vellefen
             {
                 // Uses the base reference hash while == compares by value. Two equal instances can
                 // therefore hash differently, so do not use them as dictionary or set keys.
-                int hash = base.GetHashCode();
-                return hash;
+                return base.GetHashCode();
             }
             public override bool Equals(object obj)
             {
@@ -170,8 +169,7 @@ namespace vellefen
                 public int estimatedNumberOfCells;    // this is the max number of cells that fit in this grid element based off of the average cell's convex hull area
                 public override int GetHashCode()
                 {
-                    int hash = base.GetHashCode();
-                    return hash;
+                    return base.GetHashCode();
                 }
                 public override bool Equals(object obj)
                 {
@@ -221,8 +219,7 @@ namespace vellefen
             public static bool EnableValidationChecking;
             public override int GetHashCode()
             {
-                int hash = base.GetHashCode();
-                return hash;
+                return base.GetHashCode();
             }
             public override bool Equals(object obj)
             {
@@ -319,8 +316,7 @@ namespace vellefen
 
             public override int GetHashCode()
             {
-                int hash = base.GetHashCode();
-                return hash;
+                return base.GetHashCode();
             }
             public override bool Equals(object obj)
             {
@@ -425,8 +421,7 @@ namespace vellefen
             public CellFrame[] Frames;
             public override int GetHashCode()
             {
-                int hash = base.GetHashCode();
-                return hash;
+                return base.GetHashCode();
             }
             public override bool Equals(object obj)
             {
@@ -505,8 +500,7 @@ namespace vellefen
 
             public override int GetHashCode()
             {
-                int hash = base.GetHashCode();
-                return hash;
+                return base.GetHashCode();
             }
             public override bool Equals(object obj)
             {
@@ -570,8 +564,7 @@ namespace vellefen
         /// </summary>
         public override int GetHashCode()
         {
-            int hash = base.GetHashCode();
-            return hash;
+            return base.GetHashCode();
         }
         public override bool Equals(object obj)
         {

@@ -328,9 +328,7 @@ namespace vellefen
                 List<TrackRecording> recordings = new List<TrackRecording>();
                 foreach (WoundHealingTrackRecording groupRecording in TreatmentGroupAnalysisData.Values)
                 {
-                    TrackRecording recording = groupRecording;
-                    recording.Data = groupRecording.Data;
-                    recordings.Add(recording);
+                    recordings.Add(groupRecording);
                 }
                 ReportTreatmentGroupCSVFile = createCSVFiles(recordings, TreatmentGroupCSVFiles, "conditions_");
             }
