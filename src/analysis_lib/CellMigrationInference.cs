@@ -212,15 +212,15 @@ public class CellMigrationInference : IDisposable
     {
         // Every patch is read as exactly 256x256 with three float channels, so patches of any
         // other size or type break the indexing below.
-        var tensor = new DenseTensor<float>(new[] { patches.Count, 256, 256, 3 });
+        var tensor = new DenseTensor<float>(new[] { patches.Count, PatchProcessor.PatchSize, PatchProcessor.PatchSize, 3 });
 
         // Get span for direct access
         var span = tensor.Buffer.Span;
 
         // Offsets are NHWC, meaning channel varies fastest. Pixel (y=1, x=2) of patch 1 starts at
         // 196608 + 768 + 6 = 197382.
-        const int patchSize = 256 * 256 * 3;
-        const int rowSize = 256 * 3;
+        const int patchSize = PatchProcessor.PatchSize * PatchProcessor.PatchSize * 3;
+        const int rowSize = PatchProcessor.PatchSize * 3;
 
         for (int i = 0; i < patches.Count; i++)
         {
@@ -229,10 +229,10 @@ public class CellMigrationInference : IDisposable
 
             int patchOffset = i * patchSize;
 
-            for (int y = 0; y < 256; y++)
+            for (int y = 0; y < PatchProcessor.PatchSize; y++)
             {
                 int rowOffset = patchOffset + y * rowSize;
-                for (int x = 0; x < 256; x++)
+                for (int x = 0; x < PatchProcessor.PatchSize; x++)
                 {
                     var pixel = indexer[y, x];
                     int offset = rowOffset + x * 3;
