@@ -369,22 +369,6 @@ namespace vellefen
             // Ensure callout is not positioned off-screen (general boundary check)
             if (window != null)
             {
-                try
-                {
-                    var leftScreenPos = AdornedElement.TransformToAncestor(window)
-                        .Transform(calloutPosition);
-                    if (leftScreenPos.X < 0)
-                    {
-                        // A callout past the window's left edge is shifted so its left edge sits 10px inside.
-                        calloutPosition.X += 10 - leftScreenPos.X; // Align with left edge
-                    }
-                }
-                catch (Exception) { }
-            }
-
-            // Check if callout is off the right edge of the window
-            if (window != null)
-            {
                 // These checks map the computed callout origin into window coordinates and shift
                 // it back inside the window. If the transform fails, the unadjusted position is
                 // kept.
@@ -392,6 +376,14 @@ namespace vellefen
                 {
                     var adornedScreenPos = AdornedElement.TransformToAncestor(window)
                         .Transform(calloutPosition);
+
+                    // Check left edge: a callout past the window's left edge is shifted so its
+                    // left edge sits 10px inside, and the right edge is checked from there.
+                    if (adornedScreenPos.X < 0)
+                    {
+                        calloutPosition.X += 10 - adornedScreenPos.X;
+                        adornedScreenPos.X = 10;
+                    }
 
                     // Check right edge
                     // Keep within safe bounds (50px from right edge for safety)
