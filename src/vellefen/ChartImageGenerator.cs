@@ -175,7 +175,7 @@ namespace vellefen
                     // labels and ticks are hidden to avoid showing both.
                     if (overlayCategoryLabels)
                     {
-                        SuppressAxisLabelsForOverlay(chart, chartInfo.Type);
+                        SuppressAxisLabelsForOverlay(chart);
                     }
 
                     string baseFileName = string.IsNullOrWhiteSpace(chartInfo.Title) ? "chart" : chartInfo.Title.Replace(" ", "_");
@@ -361,7 +361,7 @@ namespace vellefen
             dataPoint["LabelStyle"] = alignment;
         }
 
-        private static void SuppressAxisLabelsForOverlay(Chart chart, ChartInfo.ChartType chartType)
+        private static void SuppressAxisLabelsForOverlay(Chart chart)
         {
             if (chart.ChartAreas.Count == 0)
             {

@@ -157,7 +157,6 @@ namespace vellefen
                     sections.Add(section);
                     section.DataPoints = new ChartData.ChartDataPoint[numberFrames];
                     section.Name = String.Format("{0}", cell.Id);
-                    time = 0;
                     i = 0;
                     // timeframe goes from 0 to max frame: (scene number of frames) - (number of branch frames)
                     for (i = 0; i < numberFrames; i++)
