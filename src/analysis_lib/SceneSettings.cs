@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Xml.Serialization;
 
 namespace vellefen
@@ -176,7 +175,7 @@ namespace vellefen
                     Errors = woundHealingFile.ErrorMessage;
                     // The array is sized by the smaller of the TotalFrames attribute and the
                     // Frames list count, so a file whose list is shorter leaves no empty slots.
-                    TotalFrames = Math.Min(woundHealingFile.Recording.TotalFrames, woundHealingFile.Recording.Frames.Count());
+                    TotalFrames = Math.Min(woundHealingFile.Recording.TotalFrames, woundHealingFile.Recording.Frames.Length);
                     Frames = new FrameInfo[TotalFrames];
                     for (int i = 0; i < TotalFrames; i++)
                     {
