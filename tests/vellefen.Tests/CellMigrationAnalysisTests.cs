@@ -72,7 +72,8 @@ public class CellMigrationAnalysisTests
     public void AnalyzeFolder_TwoVideos_KeepsEachVideosAnnotatedAndPlotVideo()
     {
         var input = TestImages.NewFolder("videos-in");
-        foreach (var (name, frames) in new[] { ("a", 6), ("b", 4) })
+        var videos = new[] { ("a", 6), ("b", 4) };
+        foreach (var (name, frames) in videos)
         {
             var stills = TestImages.NewFolder("video-frames");
             TestImages.WriteCellFrames(stills, frames, cells: 3, (c, f) => new Point(50 + c * 50, 60 + f * 4));
@@ -87,7 +88,7 @@ public class CellMigrationAnalysisTests
         var output = RunOnMovingCells(AssayType.Chemotaxis, input).OutputImageAnalysisFolder;
 
         // Each video's plot video holds its own frames only.
-        foreach (var (name, frames) in new[] { ("a", 6), ("b", 4) })
+        foreach (var (name, frames) in videos)
         {
             Assert.True(new FileInfo(Path.Combine(output, $"annotated_tracks_{name}.mp4")).Length > 0, name);
             using var plots = new VideoCapture(Path.Combine(output, $"ibidi_trajectory_plot_{name}.mp4"));
