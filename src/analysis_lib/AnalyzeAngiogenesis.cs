@@ -742,11 +742,14 @@ public class AnalyzeAngiogenesis : ImageAnalyzerGeneric
             throw new FileNotFoundException($"Image file not found or is empty: {imagePath}");
         }
 
+        var inferenceInputPath = imagePath;
         if (_angioSettings.AnalyzeWholeTissue)
         {
-            // With whole-tissue analysis the image is halved before its size is recorded. However,
-            // inference still reads the original file from imagePath.
+            // With whole-tissue analysis the image is halved before its size is recorded, and
+            // inference reads the halved copy written to the working directory.
             Cv2.Resize(img, img, new Size(img.Width / 2, img.Height / 2), 0, 0, InterpolationFlags.Linear);
+            inferenceInputPath = System.IO.Path.Combine(workDir, System.IO.Path.GetFileNameWithoutExtension(imagePath) + "_half.png");
+            Cv2.ImWrite(inferenceInputPath, img);
         }
 
         //inferenced image will be generated and written to disk by ImgProc
@@ -754,7 +757,7 @@ public class AnalyzeAngiogenesis : ImageAnalyzerGeneric
         var inputImage = new AnalysisFileSpec(imagePath, "inference input", AnalysisContentType.InputImage);
         Settings.InputImagePaths.Add(inputImage);
 
-        ImageProcessor.Infer(_settings.ModelPath, imagePath, outputImagePath);
+        ImageProcessor.Infer(_settings.ModelPath, inferenceInputPath, outputImagePath);
 
         var savedInfer = new AnalysisFileSpec(outputImagePath, "inference output");
         savedInfer.TimePoint = TimeSpan.FromSeconds(frameIndex * Settings.SecondsPerFrame);
@@ -850,7 +853,10 @@ public class AnalyzeAngiogenesis : ImageAnalyzerGeneric
         // Create composite image
         if (File.Exists(srcImagePath) && File.Exists(skeletonOutputPath))
         {
-            using var srcBitmap = new Bitmap(srcImagePath);
+            // Whole-tissue analysis ran on the halved copy that InferAndBinarize wrote, so that copy is drawn under it.
+            using var srcBitmap = new Bitmap(_angioSettings.AnalyzeWholeTissue
+                ? System.IO.Path.Combine(_settings.OutputImageAnalysisFolder ?? "", System.IO.Path.GetFileNameWithoutExtension(srcImagePath) + "_half.png")
+                : srcImagePath);
             using var skeletonBitmap = new Bitmap(skeletonOutputPath);
 
             var branchPointsForDrawing = frame.Branches.Select(b => new Point(b.X, b.Y)).ToList();

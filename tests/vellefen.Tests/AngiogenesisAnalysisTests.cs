@@ -6,7 +6,8 @@ public class AngiogenesisAnalysisTests
 {
     /// <summary>Runs the angiogenesis analyser on made frames of a 3 x 3 loop tube network, as one well.</summary>
     public static AnalyzeAngiogenesis.AnalyzeAngiogenesisSetting RunOnTubeNetwork(
-        int frames = 2, Func<AnalyzerInputManifest, Task<AnalyzerManifestGateResponse>>? gate = null, List<string>? status = null)
+        int frames = 2, Func<AnalyzerInputManifest, Task<AnalyzerManifestGateResponse>>? gate = null, List<string>? status = null,
+        bool wholeTissue = false)
     {
         var input = TestImages.NewFolder("angio-in");
         for (var f = 0; f < frames; f++)
@@ -21,6 +22,7 @@ public class AngiogenesisAnalysisTests
             InputImageFolder = input,
             OutputImageAnalysisFolder = output,
             OutputXmlPath = Path.Combine(output, "A1_angiogenesis.xml"),
+            AnalyzeWholeTissue = wholeTissue,
         };
         var analyzer = new AnalyzeAngiogenesis(settings) { ManifestGate = gate };
         analyzer.StatusUpdate += (s, _) => status?.Add(s);
@@ -47,6 +49,18 @@ public class AngiogenesisAnalysisTests
             Assert.True(File.Exists(Path.Combine(settings.OutputImageAnalysisFolder, "well_t1" + suffix + ".png")), suffix);
             Assert.True(File.Exists(Path.Combine(settings.OutputImageAnalysisFolder, "well_t1" + suffix + ".json")), suffix);
         }
+    }
+
+    [Fact]
+    public void AnalyzeFolder_WholeTissue_InfersOnAndDrawsOverTheHalvedImageItRecords()
+    {
+        var settings = RunOnTubeNetwork(frames: 1, wholeTissue: true);
+
+        using var inferred = OpenCvSharp.Cv2.ImRead(Path.Combine(settings.OutputImageAnalysisFolder, "well_t0_infer.png"));
+        using var composite = OpenCvSharp.Cv2.ImRead(Path.Combine(settings.OutputImageAnalysisFolder, "well_t0_composite_border-excluded.png"));
+        Assert.Equal((192, 192), (inferred.Width, composite.Width));
+        var recorded = settings.OutputImagesMeta.Single(m => m.FullFilePath.EndsWith("well_t0_infer.png"));
+        Assert.Equal((inferred.Width, inferred.Height), (recorded.ImageWidth, recorded.ImageHeight));
     }
 
     [Fact]
