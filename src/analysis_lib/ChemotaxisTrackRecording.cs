@@ -408,18 +408,18 @@ namespace vellefen
                     return -1;
                 }
 
-                // Scans backward and returns the global frame of the latest position flagged dead.
+                // Scans backward and returns the global frame of the latest position not flagged dead.
                 // A null slot in Positions would throw here.
                 for (int i = Positions.Length - 1; i >= 0; i--)
                 {
                     TrackPointF pt = Positions[i];
-                    if (pt.IsDead)
+                    if (!pt.IsDead)
                     {
                         return GetGlobalTimeFromFrameIndex(i);
                     }
                 }
 
-                return GetGlobalTimeFromFrameIndex(Positions.Length - 1);
+                return -1;
             }
 
             /// <summary>
