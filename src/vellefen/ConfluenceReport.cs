@@ -103,12 +103,14 @@ namespace vellefen
                         groupRecording.WellName = d.Key;
                         groupRecording.WellId = Guid.NewGuid().ToString().Substring(0, 8);
                         groupRecording.Frames = new WoundHealingTrackRecording.FrameInfo[maxRecordingFrames[d.Key]].Select(f => new WoundHealingTrackRecording.FrameInfo()).ToArray();
+                        groupRecording.Data = new XMLWoundHealingTrackingFile { Recording = { Frames = new XMLWoundHealingTrackingFile.Frame[maxRecordingFrames[d.Key]].Select(f => new XMLWoundHealingTrackingFile.Frame()).ToArray() } };
 
                         TreatmentGroupAnalysisData[d.Key] = groupRecording;
                     }
 
                     groupRecording = TreatmentGroupAnalysisData[d.Key] as WoundHealingTrackRecording;
                     if (groupRecording == null) continue;
+                    var groupData = (XMLWoundHealingTrackingFile)groupRecording.Data;
                     foreach (var recording in d.Value)
                     {
                         var xmlData = recording.Data as XMLWoundHealingTrackingFile;
@@ -116,15 +118,15 @@ namespace vellefen
                         for (int i = 0; i < xmlData.Recording.TotalFrames; i++)
                         {
                             groupRecording.Frames[i].CellCount += xmlData.Recording.Frames[i].cellCount;
-                            xmlData.Recording.Frames[i].FrameIndex = i;
-                            xmlData.Recording.Frames[i].micronsPerPix = xmlData.Recording.Frames[i].micronsPerPix;
-                            xmlData.Recording.Frames[i].totalArea += xmlData.Recording.Frames[i].totalArea;
-                            xmlData.Recording.Frames[i].totalCoveredArea += xmlData.Recording.Frames[i].totalCoveredArea;
-                            xmlData.Recording.Frames[i].totalUnCoveredArea += xmlData.Recording.Frames[i].totalUnCoveredArea;
+                            groupData.Recording.Frames[i].FrameIndex = i;
+                            groupData.Recording.Frames[i].micronsPerPix = xmlData.Recording.Frames[i].micronsPerPix;
+                            groupData.Recording.Frames[i].totalArea += xmlData.Recording.Frames[i].totalArea;
+                            groupData.Recording.Frames[i].totalCoveredArea += xmlData.Recording.Frames[i].totalCoveredArea;
+                            groupData.Recording.Frames[i].totalUnCoveredArea += xmlData.Recording.Frames[i].totalUnCoveredArea;
 
-                            if (xmlData.Recording.Frames[i].totalArea > 0)
+                            if (groupData.Recording.Frames[i].totalArea > 0)
                             {
-                                groupRecording.Frames[i].PercentConfluent = 100 * xmlData.Recording.Frames[i].totalCoveredArea / xmlData.Recording.Frames[i].totalArea;
+                                groupRecording.Frames[i].PercentConfluent = 100 * groupData.Recording.Frames[i].totalCoveredArea / groupData.Recording.Frames[i].totalArea;
 
                             }
 
