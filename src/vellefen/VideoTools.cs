@@ -87,11 +87,10 @@ namespace vellefen
                 public int TimeIncrement { get; set; } = -1;
 
                 /// <summary>
-                /// Integer division: this is 1 only when SizeX is 1, and 0 for any larger width.
-                /// With the default SizeX of -1 it is -1, and a SizeX of 0 throws
-                /// DivideByZeroException.
+                /// One pixel's share of the image width. With the default SizeX of -1 it is -1, and
+                /// a SizeX of 0 gives infinity.
                 /// </summary>
-                public int Resolution => (1 / SizeX);
+                public double Resolution => (1.0 / SizeX);
 
                 public bool IsValid => SizeX > 0 && SizeY > 0;
 
