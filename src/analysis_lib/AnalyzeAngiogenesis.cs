@@ -748,7 +748,7 @@ public class AnalyzeAngiogenesis : ImageAnalyzerGeneric
             // With whole-tissue analysis the image is halved before its size is recorded, and
             // inference reads the halved copy written to the working directory.
             Cv2.Resize(img, img, new Size(img.Width / 2, img.Height / 2), 0, 0, InterpolationFlags.Linear);
-            inferenceInputPath = System.IO.Path.Combine(workDir, System.IO.Path.GetFileNameWithoutExtension(imagePath) + "_half.png");
+            inferenceInputPath = HalvedImagePath(workDir, imagePath);
             Cv2.ImWrite(inferenceInputPath, img);
         }
 
@@ -855,7 +855,7 @@ public class AnalyzeAngiogenesis : ImageAnalyzerGeneric
         {
             // Whole-tissue analysis ran on the halved copy that InferAndBinarize wrote, so that copy is drawn under it.
             using var srcBitmap = new Bitmap(_angioSettings.AnalyzeWholeTissue
-                ? System.IO.Path.Combine(_settings.OutputImageAnalysisFolder ?? "", System.IO.Path.GetFileNameWithoutExtension(srcImagePath) + "_half.png")
+                ? HalvedImagePath(_settings.OutputImageAnalysisFolder ?? "", srcImagePath)
                 : srcImagePath);
             using var skeletonBitmap = new Bitmap(skeletonOutputPath);
 
@@ -893,6 +893,10 @@ public class AnalyzeAngiogenesis : ImageAnalyzerGeneric
             }
         }
     }
+
+    /// <summary>Where whole-tissue analysis writes the halved copy of <paramref name="imagePath"/> that it infers on.</summary>
+    private static string HalvedImagePath(string folder, string imagePath) =>
+        System.IO.Path.Combine(folder, System.IO.Path.GetFileNameWithoutExtension(imagePath) + "_half.png");
 
     private static List<Blob> ConvertLoopsToBlobs(IEnumerable<XMLAngiogenesisTrackingFile.AngiogenesisRecording.Loop>? loops)
     {
